@@ -161,7 +161,9 @@ public class Program
                         }
                         catch { /* ignore parsing errors */ }
 
-                        if (!isMinimizedArg)
+                        // A launch handed over by the admin task carries --minimized; its show
+                        // request still wakes the window.
+                        if (!isMinimizedArg || BrinoRio.Core.Bootstrap.ElevationBootstrapper.ShowWindowRequested)
                         {
                             SafeLog(logPath, $"Signaling existing instance to show window.");
                             // AutoReset means a single Set releases one waiter and the event

@@ -1,5 +1,4 @@
 using System.Security.Principal;
-using Scheduler = Microsoft.Win32.TaskScheduler;
 
 namespace BrinoRio.Core.Bootstrap;
 
@@ -31,7 +30,7 @@ public class ElevationBootstrapper
     {
         if (new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) return false;
 
-        using var taskService = new Scheduler.TaskService();
+        using var taskService = new Microsoft.Win32.TaskScheduler.TaskService();
         var task = taskService.GetTask(AdminTaskName);
         if (task == null || !task.Enabled) return false;
 
@@ -57,18 +56,18 @@ public class ElevationBootstrapper
     public Task EnableGamingModeAsync() => Task.Run(() =>
     {
         string exePath = GetStableExePath() ?? Environment.ProcessPath!;
-        using var taskService = new Scheduler.TaskService();
+        using var taskService = new Microsoft.Win32.TaskScheduler.TaskService();
         var definition = taskService.NewTask();
         definition.RegistrationInfo.Description = "DraneDex Server";
-        definition.Principal.RunLevel = Scheduler.TaskRunLevel.Highest;
-        definition.Triggers.Add(new Scheduler.LogonTrigger { UserId = WindowsIdentity.GetCurrent().Name });
-        definition.Actions.Add(new Scheduler.ExecAction(exePath, "--minimized $(Arg0)", Path.GetDirectoryName(exePath)));
+        definition.Principal.RunLevel = Microsoft.Win32.TaskScheduler.TaskRunLevel.Highest;
+        definition.Triggers.Add(new Microsoft.Win32.TaskScheduler.LogonTrigger { UserId = WindowsIdentity.GetCurrent().Name });
+        definition.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(exePath, "--minimized $(Arg0)", Path.GetDirectoryName(exePath)));
         // The program runs until the user quits it, on battery too. A second run starts beside the
         // first, whose single-instance check then wakes the running window.
         definition.Settings.ExecutionTimeLimit = TimeSpan.Zero;
         definition.Settings.DisallowStartIfOnBatteries = false;
         definition.Settings.StopIfGoingOnBatteries = false;
-        definition.Settings.MultipleInstances = Scheduler.TaskInstancesPolicy.Parallel;
+        definition.Settings.MultipleInstances = Microsoft.Win32.TaskScheduler.TaskInstancesPolicy.Parallel;
         taskService.RootFolder.RegisterTaskDefinition(AdminTaskName, definition);
     });
 
@@ -77,7 +76,7 @@ public class ElevationBootstrapper
     /// </summary>
     public Task DisableGamingModeAsync() => Task.Run(() =>
     {
-        using var taskService = new Scheduler.TaskService();
+        using var taskService = new Microsoft.Win32.TaskScheduler.TaskService();
         taskService.RootFolder.DeleteTask(AdminTaskName, false);
     });
 }
