@@ -58,12 +58,13 @@ public class AppBootstrapper
         services.AddSingleton<GuiStateService>();
         services.AddSingleton<RawWebSocketManager>();
         services.AddSingleton<SystemDiagnostics>();
-        services.AddSingleton(HardwareSensorProvider.Instance);
+        // Its constructor publishes it as HardwareSensorProvider.Instance.
+        services.AddSingleton<HardwareSensorProvider>();
         services.AddSingleton<LibreHardwareMonitorService>();
         // Its constructor starts PresentMon, so there is one, made now.
         services.AddSingleton(new PresentMonProvider());
         services.AddSingleton<TelemetryAggregator>();
-        services.AddSingleton<IHardwareDiagnosticsService, HardwareDiagnosticsService>();
+        services.AddSingleton<IHardwareDiagnosticsService, SensorDiagnostics>();
         services.AddSingleton<LicenseApiClient>();
         services.AddHostedService<TelemetryScheduler>();
         services.AddHostedService<MdnsService>();
