@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using Microsoft.Web.WebView2.Core; // Por causa do CoreWebView2
@@ -78,17 +79,7 @@ public partial class WallpaperWindow : Window
                         // Restaura de imediato escala, contorno e fundo após recarregamento da navegação
                         BrinoRio.Services.WallpaperManager.Instance.ReassertWallpaperBounds();
                         ApplyTheme(_pendingTheme, _pendingLang);
-                        // Each call is guarded by typeof, so a page without the function ignores
-                        // it instead of throwing.
-                        ExecuteScript($"if (typeof window.applyWallpaperResolution === 'function') window.applyWallpaperResolution('{BrinoRio.Services.WallpaperManager.Instance.Resolution}'); else if (typeof applyWallpaperResolution === 'function') applyWallpaperResolution('{BrinoRio.Services.WallpaperManager.Instance.Resolution}');");
-                        ExecuteScript($"if (typeof window.applyWallpaperSensorScale === 'function') window.applyWallpaperSensorScale('{BrinoRio.Services.WallpaperManager.Instance.SensorScale}');");
-                        ExecuteScript($"if (typeof window.applyWallpaperSensorPosition === 'function') window.applyWallpaperSensorPosition('{BrinoRio.Services.WallpaperManager.Instance.SensorPosition}');");
-
-                        // An empty CustomMetricsJson becomes "{}" so the last argument is still a
-                        // valid object literal.
-                        string cmJson = string.IsNullOrWhiteSpace(BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson) ? "{}" : BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson;
-                        string customScript = $"if (typeof window.applyCustomWallpaperConfig === 'function') window.applyCustomWallpaperConfig('{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayStyle}', '{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayPosition}', '{BrinoRio.Services.WallpaperManager.Instance.CustomColor}', '{BrinoRio.Services.WallpaperManager.Instance.CustomBgStyle}', {(BrinoRio.Services.WallpaperManager.Instance.CustomShowFps ? "true" : "false")}, {BrinoRio.Services.WallpaperManager.Instance.CustomX}, {BrinoRio.Services.WallpaperManager.Instance.CustomY}, '{BrinoRio.Services.WallpaperManager.Instance.CustomShadowStyle}', {cmJson});";
-                        ExecuteScript(customScript);
+                        ApplyWallpaperSettings();
                     }
                 };
                 // Kept in a field so SafeDispose can detach this exact delegate.
@@ -116,6 +107,25 @@ public partial class WallpaperWindow : Window
                 WallpaperWebView.CoreWebView2.Navigate(url);
             }
         }
+    }
+
+    /// <summary>
+    /// Pushes WallpaperManager's resolution, sensor and custom overlay settings to the page. Runs
+    /// after every navigation and whenever WallpaperManager changes a setting.
+    /// </summary>
+    public void ApplyWallpaperSettings()
+    {
+        // Each call is guarded by typeof, so a page without the function ignores
+        // it instead of throwing.
+        ExecuteScript($"if (typeof window.applyWallpaperResolution === 'function') window.applyWallpaperResolution('{BrinoRio.Services.WallpaperManager.Instance.Resolution}'); else if (typeof applyWallpaperResolution === 'function') applyWallpaperResolution('{BrinoRio.Services.WallpaperManager.Instance.Resolution}');");
+        ExecuteScript($"if (typeof window.applyWallpaperSensorScale === 'function') window.applyWallpaperSensorScale('{BrinoRio.Services.WallpaperManager.Instance.SensorScale}');");
+        ExecuteScript($"if (typeof window.applyWallpaperSensorPosition === 'function') window.applyWallpaperSensorPosition('{BrinoRio.Services.WallpaperManager.Instance.SensorPosition}');");
+
+        // An empty CustomMetricsJson becomes "{}" so the last argument is still a
+        // valid object literal.
+        string cmJson = string.IsNullOrWhiteSpace(BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson) ? "{}" : BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson;
+        string customScript = $"if (typeof window.applyCustomWallpaperConfig === 'function') window.applyCustomWallpaperConfig('{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayStyle}', '{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayPosition}', '{BrinoRio.Services.WallpaperManager.Instance.CustomColor}', '{BrinoRio.Services.WallpaperManager.Instance.CustomBgStyle}', {(BrinoRio.Services.WallpaperManager.Instance.CustomShowFps ? "true" : "false")}, {BrinoRio.Services.WallpaperManager.Instance.CustomX.ToString(CultureInfo.InvariantCulture)}, {BrinoRio.Services.WallpaperManager.Instance.CustomY.ToString(CultureInfo.InvariantCulture)}, '{BrinoRio.Services.WallpaperManager.Instance.CustomShadowStyle}', {cmJson});";
+        ExecuteScript(customScript);
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Management;
-using LibreHardwareMonitor.Hardware;
 
 namespace BrinoRio.Services
 {
@@ -20,5 +19,10 @@ namespace BrinoRio.Services
         public int height { get; set; }
         public bool isPrimary { get; set; }
         public int index { get; set; }
+        /// <summary>
+        /// True when the wallpaper covers this screen under the current multi-monitor mode, so a
+        /// sensor panel can show there.
+        /// </summary>
+        public bool IsSensorSupported { get; set; }
     }
 }

@@ -2,7 +2,6 @@ using System.Windows;
 using Windows.UI.Shell;
 using System.Text.Json;
 using System.Collections.Generic;
-using LibreHardwareMonitor.Hardware;
 using System.Security.Cryptography;
 using System.Drawing.Imaging;
 
@@ -52,5 +51,41 @@ namespace BrinoRio.Services
         public bool TranslucentTaskbar { get; set; } = false;
         public string CustomShadowStyle { get; set; } = "Outline";
         public string CustomMetricsJson { get; set; } = "";
+
+        /// <summary>
+        /// %LOCALAPPDATA%\BrinoRio\wallpaper_state.json, beside the other settings files.
+        /// </summary>
+        private static string FilePath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "BrinoRio", "wallpaper_state.json");
+
+        /// <summary>
+        /// A missing, unreadable or corrupt file, or the JSON literal null, yields the defaults.
+        /// </summary>
+        public static WallpaperState Load()
+        {
+            try
+            {
+                if (File.Exists(FilePath))
+                {
+                    return JsonSerializer.Deserialize<WallpaperState>(File.ReadAllText(FilePath)) ?? new WallpaperState();
+                }
+            }
+            catch { }
+            return new WallpaperState();
+        }
+
+        public void Save()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[WallpaperState] Erro ao salvar estado: {ex.Message}");
+            }
+        }
     }
 }
