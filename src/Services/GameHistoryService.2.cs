@@ -186,7 +186,7 @@ public class GameHistoryService
                     var sess = new GameSessionDetail
                     {
                         SessionId = fi.Name,
-                        Date = fi.LastWriteTime.ToString("dd/MM/yyyy HH:mm"),
+                        Date = fi.LastWriteTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture),
                         DurationMinutes = durationMinutes,
                         Fps = fps,
                         Low1 = 0.0,
@@ -387,7 +387,7 @@ public class GameHistoryService
                     int initial = g.Sessions.Count;
                     g.Sessions.RemoveAll(s => 
                     {
-                        if (DateTime.TryParse(s.Date, out var dt))
+                        if (DateTime.TryParseExact(s.Date, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                         {
                             return dt < cutoff;
                         }

@@ -307,7 +307,7 @@ namespace BrinoRio.Services
             // 17.6 / 32 GB = 55 % RAM, and 9420 / 12288 MB ≈ 77 % VRAM.
             var dummyData = new HardwareData
             {
-                Fps = 144.0,
+                Fps = 144,
                 Fps1Low = 118.0,
                 Fps01Low = 95.0,
                 FrameTime = 6.9,
@@ -315,8 +315,8 @@ namespace BrinoRio.Services
                 GameName = "Cyberpunk 2077 [LIVE PREVIEW]",
                 Cpu = new CpuData
                 {
-                    Load = 48.0,
-                    Temp = 62.0,
+                    Load = 48.0f,
+                    Temp = 62.0f,
                     Clock = 4800,
                     Power = 85.0,
                     MaxCoreLoad = 72.0
@@ -325,7 +325,7 @@ namespace BrinoRio.Services
                 {
                     new GpuData
                     {
-                        Load = 98.0,
+                        Load = 98.0f,
                         Temperature = 65.0,
                         TemperatureHotspot = 76.0,
                         Clock = 2760,
@@ -337,7 +337,7 @@ namespace BrinoRio.Services
                 },
                 Ram = new RamData
                 {
-                    Percent = 55.0,
+                    Percent = 55.0f,
                     UsedGb = 17.6,
                     TotalGb = 32.0
                 },

@@ -4,7 +4,7 @@ namespace BrinoRio.Core.Providers;
 /// Mutable diagnostics snapshot. The string and list defaults keep consumers from seeing null on a
 /// fresh instance.
 /// </summary>
-public class SensorDiagnostics
+public class SensorDiagnostics : IHardwareDiagnosticsService
 {
     public bool CpuDetected { get; set; }
     public bool GpuDetected { get; set; }
@@ -42,4 +42,16 @@ public class SensorDiagnostics
     public string ServerUptime { get; set; } = "";
     public string ActiveGame { get; set; } = "Nenhum jogo detectado";
     public List<string> RecentLogs { get; set; } = new List<string>();
+
+    /// <summary>
+    /// The checks made outside the sensors: the firewall rule, a phone on the WebSocket, and
+    /// PresentMon beside the program (the FPS capture).
+    /// </summary>
+    public void SetExternalDiagnostics(bool firewallOk, bool phoneConnected, bool presentMonInstalled)
+    {
+        FirewallOpen = firewallOk;
+        WebsocketRunning = phoneConnected;
+        FpsHookWorking = presentMonInstalled;
+        LastUpdated = DateTime.Now;
+    }
 }

@@ -1,0 +1,140 @@
+using BrinoRio.Core.Models;
+using LibreHardwareMonitor.Hardware;
+
+namespace BrinoRio.Core.Providers;
+
+/// <summary>
+/// Reads the CPU, GPU, memory and storage sensors through LibreHardwareMonitor into the telemetry
+/// snapshot. The one instance publishes itself as Instance when it is created.
+/// </summary>
+public class HardwareSensorProvider
+{
+    private readonly object _lock = new();
+    private Computer _computer = new();
+
+    public static HardwareSensorProvider? Instance { get; private set; }
+
+    /// <summary>
+    /// The CPU temperature of the last reading, in °C; 0 while the sensor gives nothing (for
+    /// example before the PawnIO driver is loaded).
+    /// </summary>
+    public float CpuTemp { get; private set; }
+
+    public HardwareSensorProvider()
+    {
+        Instance = this;
+        Open();
+    }
+
+    private void Open()
+    {
+        _computer = new Computer { IsCpuEnabled = true, IsGpuEnabled = true, IsMemoryEnabled = true, IsStorageEnabled = true };
+        try
+        {
+            _computer.Open();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[HardwareSensorProvider] Error opening sensors: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Opens the library again, so a sensor driver installed after start is picked up.
+    /// </summary>
+    public void RetryInit()
+    {
+        lock (_lock)
+        {
+            try { _computer.Close(); } catch { }
+            Open();
+        }
+    }
+
+    public bool IsSensorAvailable(string key) => key == "cpu_temp" && CpuTemp > 0;
+
+    /// <summary>
+    /// CPU load, temperature, clock and power, and one entry per GPU.
+    /// </summary>
+    public void ReadProcessorsAndGpus(HardwareData data)
+    {
+        lock (_lock)
+        {
+            var gpus = new List<GpuData>();
+            foreach (IHardware hardware in _computer.Hardware)
+            {
+                if (hardware.HardwareType == HardwareType.Cpu)
+                {
+                    hardware.Update();
+                    data.Cpu.Load = Round(First(hardware, SensorType.Load, "CPU Total"));
+                    data.Cpu.MaxCoreLoad = Round(First(hardware, SensorType.Load, "CPU Core Max"));
+                    // Intel names the package sensor "CPU Package", AMD "Core (Tctl/Tdie)".
+                    data.Cpu.Temp = Round(First(hardware, SensorType.Temperature, "CPU Package", "Core (Tctl"));
+                    data.Cpu.Clock = Math.Round(Values(hardware, SensorType.Clock, "Core #").DefaultIfEmpty().Max());
+                    data.Cpu.Power = Round(First(hardware, SensorType.Power, "CPU Package", "Package"));
+                }
+                else if (hardware.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel)
+                {
+                    hardware.Update();
+                    gpus.Add(new GpuData
+                    {
+                        Load = Round(First(hardware, SensorType.Load, "GPU Core")),
+                        Temperature = Round(First(hardware, SensorType.Temperature, "GPU Core")),
+                        TemperatureHotspot = Round(First(hardware, SensorType.Temperature, "GPU Hot Spot")),
+                        VramUsage = Math.Round(First(hardware, SensorType.SmallData, "GPU Memory Used")),
+                        VramTotal = Math.Round(First(hardware, SensorType.SmallData, "GPU Memory Total")),
+                        Clock = Math.Round(First(hardware, SensorType.Clock, "GPU Core")),
+                        Power = Round(First(hardware, SensorType.Power, "GPU Package", "GPU Power")),
+                        Fan = Round(First(hardware, SensorType.Control, "GPU Fan"))
+                    });
+                }
+            }
+            data.Gpus = gpus;
+            CpuTemp = data.Cpu.Temp;
+        }
+    }
+
+    /// <summary>
+    /// RAM use, and the read and write rates summed over all drives in MB/s.
+    /// </summary>
+    public void ReadMemoryAndStorage(HardwareData data)
+    {
+        lock (_lock)
+        {
+            double readBytes = 0, writeBytes = 0;
+            foreach (IHardware hardware in _computer.Hardware)
+            {
+                if (hardware.HardwareType == HardwareType.Memory)
+                {
+                    hardware.Update();
+                    float used = First(hardware, SensorType.Data, "Memory Used");
+                    data.Ram.Percent = Round(First(hardware, SensorType.Load, "Memory"));
+                    data.Ram.UsedGb = Round(used);
+                    data.Ram.TotalGb = Round(used + First(hardware, SensorType.Data, "Memory Available"));
+                }
+                else if (hardware.HardwareType == HardwareType.Storage)
+                {
+                    hardware.Update();
+                    readBytes += First(hardware, SensorType.Throughput, "Read Rate");
+                    writeBytes += First(hardware, SensorType.Throughput, "Write Rate");
+                }
+            }
+            data.Disk.ReadMbps = Math.Round(readBytes / (1024 * 1024), 1);
+            data.Disk.WriteMbps = Math.Round(writeBytes / (1024 * 1024), 1);
+        }
+    }
+
+    /// <summary>
+    /// Values of the sensors of a type whose names start with the given prefix.
+    /// </summary>
+    private static IEnumerable<float> Values(IHardware hardware, SensorType type, string namePrefix) =>
+        hardware.Sensors.Where(s => s.SensorType == type && s.Value.HasValue && s.Name.StartsWith(namePrefix, StringComparison.Ordinal)).Select(s => s.Value!.Value);
+
+    /// <summary>
+    /// The first sensor that gives a value, trying the name prefixes in order; 0 if none does.
+    /// </summary>
+    private static float First(IHardware hardware, SensorType type, params string[] namePrefixes) =>
+        namePrefixes.SelectMany(prefix => Values(hardware, type, prefix)).FirstOrDefault();
+
+    private static float Round(float value) => MathF.Round(value, 1);
+}
