@@ -70,7 +70,8 @@ public class HardwareSensorProvider
                     data.Cpu.MaxCoreLoad = Round(First(hardware, SensorType.Load, "CPU Core Max"));
                     // Intel names the package sensor "CPU Package", AMD "Core (Tctl/Tdie)".
                     data.Cpu.Temp = Round(First(hardware, SensorType.Temperature, "CPU Package", "Core (Tctl"));
-                    data.Cpu.Clock = Math.Round(Values(hardware, SensorType.Clock, "Core #").DefaultIfEmpty().Max());
+                    // Hybrid Intel CPUs name their cores "P-Core #n" and "E-Core #n".
+                    data.Cpu.Clock = Math.Round(Values(hardware, SensorType.Clock, "Core #", "P-Core #", "E-Core #").DefaultIfEmpty().Max());
                     data.Cpu.Power = Round(First(hardware, SensorType.Power, "CPU Package", "Package"));
                 }
                 else if (hardware.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel)
@@ -125,16 +126,17 @@ public class HardwareSensorProvider
     }
 
     /// <summary>
-    /// Values of the sensors of a type whose names start with the given prefix.
+    /// Values of the sensors of a type whose names start with one of the prefixes, in the
+    /// library's order.
     /// </summary>
-    private static IEnumerable<float> Values(IHardware hardware, SensorType type, string namePrefix) =>
-        hardware.Sensors.Where(s => s.SensorType == type && s.Value.HasValue && s.Name.StartsWith(namePrefix, StringComparison.Ordinal)).Select(s => s.Value!.Value);
+    private static IEnumerable<float> Values(IHardware hardware, SensorType type, params string[] namePrefixes) =>
+        hardware.Sensors.Where(s => s.SensorType == type && s.Value.HasValue && namePrefixes.Any(p => s.Name.StartsWith(p, StringComparison.Ordinal))).Select(s => s.Value!.Value);
 
     /// <summary>
-    /// The first sensor that gives a value, trying the name prefixes in order; 0 if none does.
+    /// The first such value, or 0 when no sensor gives one.
     /// </summary>
     private static float First(IHardware hardware, SensorType type, params string[] namePrefixes) =>
-        namePrefixes.SelectMany(prefix => Values(hardware, type, prefix)).FirstOrDefault();
+        Values(hardware, type, namePrefixes).FirstOrDefault();
 
     private static float Round(float value) => MathF.Round(value, 1);
 }
