@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace BrinoRio;
 
 /// <summary>
@@ -39,6 +41,66 @@ public class SentinelConfig
 }
 
 /// <summary>
+/// The live wallpaper as the panel last saved it. TargetMonitor is a screen index and SensorScale
+/// a plain number, as the panel sends them.
+/// </summary>
+public class WallpaperEngineSettings
+{
+    public bool IsEnabled { get; set; } = false;
+    public string? ActiveTheme { get; set; } = "wallpaper_v5";
+    public string? Resolution { get; set; } = "1080p";
+    public string? MultiMonitorMode { get; set; } = "same";
+    public int TargetMonitor { get; set; } = 0;
+    public int SensorScale { get; set; } = 8;
+    public string? SensorPosition { get; set; } = "tr";
+}
+
+/// <summary>
+/// The in-game overlay as the panel sets it. X and Y are percentages of the screen; Metrics holds
+/// overlay sensor keys (fps, gpu_temp, cpu_load...), and null Metrics or Color leave the sensor
+/// styles as they are.
+/// </summary>
+public class OverlaySettings
+{
+    public bool IsEnabled { get; set; } = true;
+    public bool ShowFps { get; set; } = true;
+    public List<string>? Metrics { get; set; } = null;
+    public double X { get; set; } = 1.0;
+    public double Y { get; set; } = 10.0;
+    public double Scale { get; set; } = 1.0;
+    public string? Color { get; set; } = null;
+    public double Opacity { get; set; } = 1.0;
+}
+
+/// <summary>
+/// One device's stream preferences; the entry "default" applies to any device.
+/// </summary>
+public class DeviceConfig
+{
+    public string? PreferredHeight { get; set; } = null;
+    public bool PreferFps60 { get; set; } = false;
+}
+
+/// <summary>
+/// What the user answered in the panel's rating dialog.
+/// </summary>
+public class RateUsFeedback
+{
+    public bool HasRatedStore { get; set; } = false;
+    public string? Feedback { get; set; } = null;
+}
+
+/// <summary>
+/// The server's two modes: Standard when it runs as a plain user, Advanced when it runs elevated
+/// (sensors through PawnIO, FPS through PresentMon).
+/// </summary>
+public enum ServerMode
+{
+    Standard,
+    Advanced
+}
+
+/// <summary>
 /// Each new instance starts with these defaults. SentinelSettings starts non-null but its setter
 /// accepts null.
 /// </summary>
@@ -77,4 +139,42 @@ public class AppConfig
 
     // Safety & Recovery Toggles
     public bool RebootPendingCpuTemp { get; set; } = false;
+
+    public WallpaperEngineSettings WallpaperEngineSettings { get; set; } = new WallpaperEngineSettings();
+    public OverlaySettings OverlaySettings { get; set; } = new OverlaySettings();
+    public Dictionary<string, DeviceConfig> DeviceConfigs { get; set; } = new Dictionary<string, DeviceConfig> { ["default"] = new DeviceConfig() };
+
+    public RateUsFeedback RateUsState { get; set; } = new RateUsFeedback();
+    /// <summary>
+    /// The SKU of the achievement theme claimed from the panel, null while none is.
+    /// </summary>
+    public string? RateUsClaimState { get; set; } = null;
+    public bool ShowRateUsPopup { get; set; } = true;
+    public bool CompletedFirstRun { get; set; } = false;
+    public bool CompletedAndroidFirstRun { get; set; } = false;
+
+    // TV / dock mode
+    public bool IsTvModeActive { get; set; } = false;
+    public bool PreferUdpTurbo { get; set; } = true;
+    public bool IsDockMode { get; set; } = false;
+    public string DockPreference { get; set; } = "DOCK_PC";
+    public bool IsAutoDockDetection { get; set; } = true;
+    public int WebPort { get; set; } = 55101;
+
+    /// <summary>
+    /// "Google_Play" or "Galaxy_Store" send the panel's store and rating links there; anything
+    /// else, null included, means the Microsoft Store.
+    /// </summary>
+    public string? CurrentProvider { get; set; } = null;
+
+    public bool IsTurboGameSubscriber { get; set; } = false;
+    public string TurboGameSubId { get; set; } = "";
+    public string TurboGameEmail { get; set; } = "";
+    public string TurboGameWhatsApp { get; set; } = "";
+
+    /// <summary>
+    /// Follows the process's elevation, so it is never written to config.json.
+    /// </summary>
+    [JsonIgnore]
+    public ServerMode CurrentMode => Environment.IsPrivilegedProcess ? ServerMode.Advanced : ServerMode.Standard;
 }

@@ -52,7 +52,7 @@ namespace BrinoRio.Services
         /// </summary>
         public async System.Threading.Tasks.Task<CloudManifest?> ForceGetManifestAsync()
         {
-            await _worker.PerformCheck(forceCheck: true);
+            await _worker.PerformCheck(force: true);
             return _currentManifest;
         }
 

@@ -13,15 +13,6 @@ using BrinoRio.Core.Transport;
 
 namespace BrinoRio.Services
 {
-    // Structure for storing device and purchase entitlements
-    public class LicenseState
-    {
-        public bool IsPro { get; set; } = false;
-        public bool HasSentinel { get; set; } = false;
-        public string OrderId { get; set; }
-        public string EntitlementToken { get; set; }
-    }
-
     // Manager that maintains the entitlement cache in an encrypted file
     public class LicenseManager
     {
@@ -29,7 +20,7 @@ namespace BrinoRio.Services
         public static LicenseManager Instance => _instance.Value;
 
         private const string EntitlementSecret = "<ENTITLEMENT_SECRET>";
-        private const string BackendBaseUrl = "https://license-backend.example/api/v1";
+        internal const string BackendBaseUrl = "https://license-backend.example/api/v1";
         private const string MicrosoftStoreOrderId = "MSSTORE_PURCHASE";
 
         private static readonly byte[] s_entropy = Encoding.UTF8.GetBytes("<ENTROPY_PLACEHOLDER>");
@@ -212,7 +203,7 @@ namespace BrinoRio.Services
             return false;
         }
 
-        public async Task<(bool, string, string)> RequestPixOtpAsync(string email)
+        public async Task<(bool ok, string msg, string email)> RequestPixOtpAsync(string email)
         {
             if (string.IsNullOrWhiteSpace(email) || !email.Contains("@"))
             {
@@ -248,7 +239,7 @@ namespace BrinoRio.Services
             }
         }
 
-        public async Task<(bool, string)> VerifyPixOtpAsync(string email, string code)
+        public async Task<(bool ok, string msg)> VerifyPixOtpAsync(string email, string code)
         {
             if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(code))
             {

@@ -202,6 +202,19 @@ namespace BrinoRio.Services
             }
         }
 
+        /// <summary>
+        /// Opens the Store's own rate-and-review dialog for this app. Without InitializeAsync there
+        /// is no context tied to a window, and this throws.
+        /// </summary>
+        public async Task<StoreRateAndReviewResult> RequestStoreReviewAsync()
+        {
+            if (!_isInitialized || _storeContext == null)
+            {
+                throw new InvalidOperationException("Microsoft StoreContext não inicializado.");
+            }
+            return await _storeContext.RequestRateAndReviewAppAsync();
+        }
+
         private void BroadcastProActivation()
         {
             try

@@ -428,6 +428,104 @@ namespace BrinoRio.Services
             _overlayWindow?.UpdateTelemetry(data);
         }
 
+        private double _currentPctX = 1.0;
+        private double _currentPctY = 10.0;
+
+        /// <summary>
+        /// The overlay's place in percent of the primary screen, the units of OverlaySettings.X/Y.
+        /// With no window open they keep the last place applied or read.
+        /// </summary>
+        public double CurrentPctX { get { ReadCurrentPct(); return _currentPctX; } }
+        public double CurrentPctY { get { ReadCurrentPct(); return _currentPctY; } }
+
+        private void ReadCurrentPct()
+        {
+            if (_overlayWindow == null || Application.Current == null) return;
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                if (_overlayWindow == null) return;
+                _currentPctX = _overlayWindow.Left * 100.0 / SystemParameters.PrimaryScreenWidth;
+                _currentPctY = _overlayWindow.Top * 100.0 / SystemParameters.PrimaryScreenHeight;
+            });
+        }
+
+        /// <summary>
+        /// Applies the panel's overlay settings: the FPS line follows ShowFps, the other sensors
+        /// follow Metrics and all take Color (each only when set), and the open window takes the
+        /// place, scale and opacity. Whether the overlay is on is left to ToggleOverlay.
+        /// </summary>
+        public void UpdateSettings(OverlaySettings settings)
+        {
+            if (settings == null) return;
+
+            if (Config?.Sensors != null)
+            {
+                foreach (var key in Config.Sensors.Keys.ToList())
+                {
+                    var sensor = Config.Sensors[key];
+                    bool enabled = key == "fps" ? settings.ShowFps : settings.Metrics?.Contains(key) ?? sensor.Enabled;
+                    Config.Sensors[key] = sensor with { Enabled = enabled, Color = string.IsNullOrEmpty(settings.Color) ? sensor.Color : settings.Color };
+                }
+                SaveConfig(Config);
+            }
+
+            if (_overlayWindow != null && Application.Current != null)
+            {
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    _overlayWindow?.ApplyScale(settings.Scale);
+                    if (_overlayWindow != null) _overlayWindow.Opacity = settings.Opacity;
+                });
+            }
+            MoveToPercent(settings.X, settings.Y);
+        }
+
+        /// <summary>
+        /// Puts the overlay back at the panel's starting place, 1 % from the left and 10 % from
+        /// the top.
+        /// </summary>
+        public void ResetPosition()
+        {
+            MoveToPercent(1.0, 10.0);
+        }
+
+        private void MoveToPercent(double pctX, double pctY)
+        {
+            _currentPctX = pctX;
+            _currentPctY = pctY;
+            if (_overlayWindow == null || Application.Current == null) return;
+
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                if (_overlayWindow == null) return;
+                _overlayWindow.Left = SystemParameters.PrimaryScreenWidth * pctX / 100.0;
+                _overlayWindow.Top = SystemParameters.PrimaryScreenHeight * pctY / 100.0;
+                // Outside edit mode, re-applying the mode saves the new place as the window's own,
+                // so the next window opens there.
+                _overlayWindow.SetEditMode(IsEditMode);
+            });
+        }
+
+        /// <summary>
+        /// Rebuilds the open overlay window, which reloads its saved place, checks it against the
+        /// screens present now and takes the topmost spot again.
+        /// </summary>
+        public void ReanchorOverlay()
+        {
+            if (_overlayWindow == null) return;
+            HideOverlay();
+            ShowOverlay(IsPreviewMode);
+        }
+
+        /// <summary>
+        /// Turns the overlay on and applies the panel's settings to it.
+        /// </summary>
+        public void LaunchAndInitialize(OverlaySettings settings)
+        {
+            ToggleOverlay(true);
+            UpdateSettings(settings);
+        }
+
         private void SaveState()
         {
             try

@@ -134,6 +134,17 @@ namespace BrinoRio.Services
             _ = Core.Analytics.GlobalAnalytics.SendEventAsync("achievement_theme_claimed", new System.Collections.Generic.Dictionary<string, string> { { "sku", sku } });
         }
 
+        /// <summary>
+        /// Claims the achievement theme only while it is eligible, so at most once; false when it
+        /// is not.
+        /// </summary>
+        public bool ClaimAchievementTheme(string sku)
+        {
+            if (!IsAchievementEligible) return false;
+            SetAchievementClaimed(sku);
+            return true;
+        }
+
 
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace BrinoRio.Services
 {
@@ -76,6 +77,39 @@ namespace BrinoRio.Services
 
             // Default fallback
             InstallerType = "MSIX";
+        }
+
+        private string _desktopUpdateTitle = string.Empty;
+        private string _desktopUpdateUrl = string.Empty;
+
+        /// <summary>
+        /// Takes an update the panel describes (its update-dialog preview) as the latest one. Only
+        /// what showing it needs is kept: version, title, notes and, by sourceType, the Store or
+        /// the release page.
+        /// </summary>
+        public void Initialize(string version, string title, string body, string hash, bool isMandatory, string destinationPath, string executableName, string sourceType, string storeUrl, string releaseUrl, string minSupportedVersion)
+        {
+            LatestVersion = version;
+            ReleaseNotes = body ?? "";
+            _desktopUpdateTitle = title;
+            _desktopUpdateUrl = sourceType == "ms_store" ? storeUrl : releaseUrl;
+        }
+
+        /// <summary>
+        /// Shows the update taken by Initialize as a Windows notification; a click on it opens its
+        /// page when that is an absolute URL.
+        /// </summary>
+        public void ShowUpdateOnDesktop()
+        {
+            var toast = new ToastContentBuilder()
+                .AddText(_desktopUpdateTitle)
+                .AddText("v" + LatestVersion)
+                .AddText(ReleaseNotes);
+            if (Uri.TryCreate(_desktopUpdateUrl, UriKind.Absolute, out Uri? target))
+            {
+                toast.SetProtocolActivation(target);
+            }
+            toast.Show();
         }
 
         public Task<bool> CheckForUpdatesAsync()
