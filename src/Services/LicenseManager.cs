@@ -203,7 +203,7 @@ namespace BrinoRio.Services
             return false;
         }
 
-        public async Task<(bool ok, string msg, string email)> RequestPixOtpAsync(string email)
+        public async Task<(bool, string, string)> RequestPixOtpAsync(string email)
         {
             if (string.IsNullOrWhiteSpace(email) || !email.Contains("@"))
             {
@@ -239,7 +239,7 @@ namespace BrinoRio.Services
             }
         }
 
-        public async Task<(bool ok, string msg)> VerifyPixOtpAsync(string email, string code)
+        public async Task<(bool, string)> VerifyPixOtpAsync(string email, string code)
         {
             if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(code))
             {
