@@ -436,7 +436,7 @@ public partial class MainWindow : Window
 
             // Check for updates silently in the background on launch
             CheckForUpdatesAsync();
-            SyncStartupStateWithWindowsAsync();
+            BackgroundStartupMigrationAsync();
 
             // A hidden start creates no WebView and starts the idle timer; the WebView is created
             // only for a visible start.
@@ -575,6 +575,187 @@ public partial class MainWindow : Window
             File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DraneDex_ui_error.log"),
                   $"[SetupSingleInstanceWatcher Error] {DateTime.Now}: {ex}\n");
         }
+    }
+
+    // webView is created dynamically here, on a visible start and whenever the panel is shown again.
+    private async System.Threading.Tasks.Task CreateAndInitializeWebView()
+    {
+        // The guard stops a second initialisation while one is running, or after a control
+        // already exists. When a failure ends in the error dialog, webView stays set, so
+        // later calls return here at once.
+        if (webView != null || _isInitializingWebView) return;
+
+        _isInitializingWebView = true;
+        int attempt = 0;
+        bool initialized = false;
+        // At most 3 attempts. Only a failure whose message contains the GPU-process error
+        // code is retried, and a retry happens only while attempt < 3. Any other failure,
+        // or a GPU failure on the third attempt, shows the dialog and stops.
+        while (attempt < 3 && !initialized)
+        {
+            attempt++;
+            try
+            {
+                // 1. Criar o WebView2 dinâmico
+                webView = new Microsoft.Web.WebView2.Wpf.WebView2
+                {
+                    HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
+                    VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
+                    DefaultBackgroundColor = System.Drawing.Color.FromArgb(255, 6, 9, 16)
+                };
+
+                // Insere o Web Control na base do Grid
+                if (this.Content is Grid rootGrid)
+                {
+                    rootGrid.Children.Add(webView);
+                    try
+                    {
+                        rootGrid.UpdateLayout();
+                    }
+                    catch { }
+                }
+
+                // Pasta de cache
+                string userDataFolder = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "BrinoRio", "WebView2");
+                Directory.CreateDirectory(userDataFolder);
+
+                // The arguments are passed once, when the environment is created. An
+                // environment that already exists on the same user data folder must be
+                // created with matching options.
+                var options = new CoreWebView2EnvironmentOptions
+                {
+                    AdditionalBrowserArguments = "--disable-features=LayoutNG,OptimizationHints,MediaRouter,Translate,CalculateNativeWinOcclusion --disable-background-networking --renderer-process-limit=1 --disable-component-update --disable-domain-reliability"
+                };
+
+                // 2. Inicializar WebView2 explicitamente
+                var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
+                // The control must have its own CoreWebView2 before CoreWebView2 is
+                // touched below. Until this await completes, CoreWebView2 is null.
+                await webView.EnsureCoreWebView2Async(environment);
+
+                // Attempt to force sizing/translation if the control hasn't fully initialized
+                try
+                {
+                    this.UpdateLayout();
+                    (this.Content as Grid)?.UpdateLayout();
+                }
+                catch { }
+
+                // 3. Configurar eventos assíncronos
+                webView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
+                // The panel posts JSON "action" messages and plain-string commands; each handler
+                // takes its own form and lets the other pass.
+                webView.CoreWebView2.WebMessageReceived += WebView_WebMessageReceived;
+                webView.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
+                webView.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;
+
+                try
+                {
+                    // Inicializa o gerenciador da Microsoft Store com o handle da janela
+                    var hwndSource = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                    // Not awaited: Store setup runs alongside navigation. The handle is
+                    // valid here because the constructor already called EnsureHandle.
+                    BrinoRio.Services.MicrosoftStoreManager.Instance.InitializeAsync(hwndSource);
+                }
+                catch { }
+
+                // 4. Limpar Service Workers registrados
+                try 
+                { 
+                    // Clearing the stored service workers first means the navigation below
+                    // is not answered from a worker's cache.
+                    await webView.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.ServiceWorkers);
+                }
+                catch { }
+
+                // 5. Desregistrar Service Workers engessados e Navegar (força reload do HTML customizado)
+                await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(@"
+                if ('serviceWorker' in navigator) {
+                    navigator.serviceWorker.getRegistrations().then(function(r) {
+                        if (r.length > 0) {
+                            r.forEach(reg => reg.unregister());
+                            if (window.location.href.includes('server_ui.html')) {
+                                window.location.reload(true);
+                            }
+                        }
+                    });
+                }
+            ");
+                
+                // The dashboard is served by the local server on port 8000. If that server
+                // is not up yet, the navigation fails inside the control, not in this try
+                // block.
+                webView.CoreWebView2.Navigate("http://127.0.0.1:8000/server_ui.html");
+                initialized = true;
+            }
+            catch (Exception ex)
+            {
+                // The check matches text in the exception message, not an HResult. A
+                // message worded differently counts as a normal failure and is not
+                // retried.
+                bool isGpuError = ex.Message.Contains("0x80004004");
+
+                if (isGpuError && attempt < 3)
+                {
+                    // GPU process error detected. Clean up the dynamic control and retry.
+                    if (this.webView != null)
+                    {
+                        if (this.Content is Grid g)
+                        {
+                            // The failed control is removed from the grid before it is
+                            // disposed. The next attempt then adds a fresh control, and
+                            // two overlapping hosts never sit in the same cell.
+                            g.Children.Remove(webView);
+                        }
+
+                        try
+                        {
+                            ((System.Windows.Interop.HwndHost)this.webView).Dispose();
+                        }
+                        catch { }
+
+                        try
+                        {
+                            GC.SuppressFinalize(this.webView);
+                        }
+                        catch { }
+
+                        this.webView = null;
+                    }
+                    // Wait 800 ms before the next attempt. Worst case before the final
+                    // dialog: 2 × 800 ms plus three initialisation attempts.
+                    await Task.Delay(800);
+                }
+                else
+                {
+                    // Normal exception or retried already
+                    string lang = (!string.IsNullOrWhiteSpace(config?.Language) ? config.Language : DetectSystemLanguage()).ToLowerInvariant();
+                    string title = lang switch
+                    {
+                        "en" => "Critical Error",
+                        "es" => "Error Crítico",
+                        "fr" => "Erreur Critique",
+                        "pl" => "Błąd Krytyczny",
+                        "ru" => "Критическая ошибка",
+                        _ => "Erro Crítico"
+                    };
+                    string prefix = lang switch
+                    {
+                        "en" => "Failed to initialize WebView2.\n\n",
+                        "es" => "Error al inicializar WebView2.\n\n",
+                        "fr" => "Échec de l'initialisation de WebView2.\n\n",
+                        "pl" => "Nie udało się zainicjować WebView2.\n\n",
+                        "ru" => "Не удалось инициализировать WebView2.\n\n",
+                        _ => "Erro ao inicializar o WebView2.\n\n"
+                    };
+                    System.Windows.MessageBox.Show(prefix + ex.Message, title, MessageBoxButton.OK, MessageBoxImage.Error);
+                    break;
+                }
+            }
+        }
+        _isInitializingWebView = false;
     }
 
     private async void CoreWebView2_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)

@@ -21,6 +21,8 @@ using BrinoRio.Core.Services;
 using BrinoRio.Core.Providers;
 using H.NotifyIcon;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Configuration;
+using LicenseManager = BrinoRio.Services.LicenseManager;
 
 namespace BrinoRio
 {
@@ -706,15 +708,7 @@ namespace BrinoRio
                                 }
 
                                 // Save active settings to config.json
-                                config.WallpaperEngineSettings.IsEnabled = doc.RootElement.TryGetProperty("isEnabled", out var enEl) && enEl.GetBoolean();
-                                config.WallpaperEngineSettings.ActiveTheme = doc.RootElement.TryGetProperty("themeName", out var thEl) ? thEl.GetString() : "wallpaper_v5";
-                                config.WallpaperEngineSettings.Resolution = doc.RootElement.TryGetProperty("res", out var rEl2) ? rEl2.GetString() : "1080p";
-                                config.WallpaperEngineSettings.MultiMonitorMode = doc.RootElement.TryGetProperty("multiMonitorMode", out var mmEl2) ? mmEl2.GetString() : "same";
-                                config.WallpaperEngineSettings.TargetMonitor = doc.RootElement.TryGetProperty("targetMonitor", out var tmEl2) ? tmEl2.GetInt32() : 0;
-                                config.WallpaperEngineSettings.SensorScale = doc.RootElement.TryGetProperty("sensorScale", out var ssEl2) ? ssEl2.GetInt32() : 8;
-                                config.WallpaperEngineSettings.SensorPosition = doc.RootElement.TryGetProperty("position", out var posEl2) ? posEl2.GetString() : "tr";
-
-                                SaveConfig();
+                                await ProcessSaveWallpaperSettingsAsync(doc.RootElement);
                                 
                             }
                             catch (Exception ex)
@@ -1276,6 +1270,8 @@ namespace BrinoRio
                         {
                             bool val = doc.RootElement.GetProperty("value").GetBoolean();
                             SetAutoStart(val);
+                            config.AutoStart = val;
+                            SaveConfig();
                             SendStateToWeb();
                         }
                         break;
@@ -1559,7 +1555,7 @@ namespace BrinoRio
                         string langCode = doc.RootElement.GetProperty("language").GetString();
                         config.Language = langCode;
                         SaveConfig();
-                        TranslateTrayMenu(langCode);
+                        UpdateTrayMenuLanguage(langCode);
                         SendStateToWeb();
                         break;
 
@@ -1594,7 +1590,7 @@ namespace BrinoRio
                         break;
 
                     case "showRateUsAchievement":
-                        ShowRateUsAchievementDialog();
+                        ShowAchievementModal();
                         break;
 
                     case "previewUpdateDialog":
@@ -1918,34 +1914,99 @@ oLink.Save
         }
 
         /// <summary>
-        /// Triggers the Achievement Modal (or reapplies if already claimed).
+        /// Writes the wallpaper fields of a panel message to config.WallpaperEngineSettings and saves
+        /// the config; a missing field takes its default.
         /// </summary>
-        public void ShowAchievementModal()
+        private Task ProcessSaveWallpaperSettingsAsync(JsonElement root)
         {
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                string theme = RateUsService.Instance.ClaimedTheme ?? "theme_cyber";
-                string themeJs = webView != null && webView.CoreWebView2 != null
-                    ? "document.body.setAttribute('data-theme', '" + theme + "'); localStorage.setItem('activeTheme', '" + theme + "'); document.getElementById('active-theme-select').value = '" + theme + "'; updateActiveThemeSelection('" + theme + "');"
-                    : "";
+            config.WallpaperEngineSettings.IsEnabled = root.TryGetProperty("isEnabled", out var enEl) && enEl.GetBoolean();
+            config.WallpaperEngineSettings.ActiveTheme = root.TryGetProperty("themeName", out var thEl) ? thEl.GetString() : "wallpaper_v5";
+            config.WallpaperEngineSettings.Resolution = root.TryGetProperty("res", out var rEl2) ? rEl2.GetString() : "1080p";
+            config.WallpaperEngineSettings.MultiMonitorMode = root.TryGetProperty("multiMonitorMode", out var mmEl2) ? mmEl2.GetString() : "same";
+            config.WallpaperEngineSettings.TargetMonitor = root.TryGetProperty("targetMonitor", out var tmEl2) ? tmEl2.GetInt32() : 0;
+            config.WallpaperEngineSettings.SensorScale = root.TryGetProperty("sensorScale", out var ssEl2) ? ssEl2.GetInt32() : 8;
+            config.WallpaperEngineSettings.SensorPosition = root.TryGetProperty("position", out var posEl2) ? posEl2.GetString() : "tr";
 
-                if (webView != null && webView.CoreWebView2 != null)
-                {
-                    webView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new
-                    {
-                        type = "showAchievementModal",
-                        theme = theme,
-                        themeJs = themeJs
-                    }));
-                }
-            });
+            SaveConfig();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The same test previewWallpaper and confirmWallpaper make inline: an explicit isPreviewing
+        /// flag, or a themeName other than the live one, asks for the animation preview.
+        /// </summary>
+        private static bool isWindowsVisualAnimationPreviewDetection(JsonDocument doc, string activeTheme)
+        {
+            bool isPreviewing = doc.RootElement.TryGetProperty("isPreviewing", out var prevEl) && prevEl.GetBoolean();
+            return isPreviewing || (doc.RootElement.TryGetProperty("themeName", out var tEl) && tEl.GetString() != activeTheme);
+        }
+
+        /// <summary>
+        /// "Live" is this program's word for animated (the tray's live wallpaper is the animated
+        /// one), as in theme_cloud_live, which replaces the panel's own web theme controls.
+        /// </summary>
+        private static bool IsAnimatedTheme(string theme)
+        {
+            return theme != null && theme.EndsWith("_live", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// One text for support: the state the panel shows, as indented JSON, followed by the most
+        /// recent telemetry log lines.
+        /// </summary>
+        private string GenerateUnifiedDebugDumpText()
+        {
+            var services = ((App)Application.Current)?.ServiceProvider;
+            var guiState = services?.GetService<GuiStateService>();
+            var rws = services?.GetService<RawWebSocketManager>();
+            var dump = new
+            {
+                app = appName,
+                version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(),
+                generatedAt = DateTime.Now.ToString("O"),
+                os = Environment.OSVersion.VersionString,
+                isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator),
+                isFirewallOk = services?.GetService<SystemDiagnostics>()?.FirewallOk,
+                isIntelCpu = _cachedIsIntelCpu,
+                isPawnIoInstalled = _cachedPawnIoInstalled,
+                isRebootRequired = _cachedRebootRequired,
+                isUsbDetected = _cachedUsbDetected,
+                monitorState = guiState?.MonitorState,
+                cpuTemp = guiState?.CpuTemp,
+                fps = guiState?.Fps,
+                gameName = guiState?.GameName,
+                mobileClients = rws?.ConnectedMobileClients,
+                browserClients = rws?.ConnectedBrowserClients,
+                connectedIps = rws?.GetConnectedIps(),
+                language = config?.Language
+            };
+            return JsonSerializer.Serialize(dump, new JsonSerializerOptions { WriteIndented = true })
+                + Environment.NewLine + string.Join(Environment.NewLine, TelemetryLogger.GetRecentLogs(100));
+        }
+
+        private static string GetSupportUrlForLanguage(string? lang)
+        {
+            string code = string.IsNullOrWhiteSpace(lang) ? DetectSystemLanguage() : lang.ToLowerInvariant();
+            return "https://quadarel.example/support/?lang=" + Uri.EscapeDataString(code);
+        }
+
+        /// <summary>
+        /// The web checkout, for a purchase with a subscription plan or a promo code (the Store page
+        /// takes neither); with no plan it sells PRO.
+        /// </summary>
+        private void OpenPurchaseBrowser(string subscription, string promocode)
+        {
+            string product = string.IsNullOrEmpty(subscription) ? MicrosoftStoreManager.ProInAppOfferToken : subscription;
+            string url = "https://quadarel.example/checkout/?product=" + Uri.EscapeDataString(product);
+            if (!string.IsNullOrEmpty(promocode)) url += "&promocode=" + Uri.EscapeDataString(promocode);
+            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
 
         private void ShowAchievementToast()
         {
             try
             {
-                string lang = this.DetectSystemLanguage();
+                string lang = DetectSystemLanguage();
                 try
                 {
                     string configPath = Path.Combine(
@@ -1956,7 +2017,7 @@ oLink.Save
                         using var docJson = JsonDocument.Parse(File.ReadAllText(configPath));
                         if (docJson.RootElement.TryGetProperty("Language", out var langProp))
                         {
-                            lang = langProp.GetString() ?? this.DetectSystemLanguage();
+                            lang = langProp.GetString() ?? DetectSystemLanguage();
                         }
                     }
                 }
@@ -2025,7 +2086,7 @@ oLink.Save
         {
             Application.Current.Dispatcher.Invoke(async () =>
             {
-                string lang = this.DetectSystemLanguage();
+                string lang = DetectSystemLanguage();
                 try
                 {
                     string configPath = Path.Combine(
@@ -2036,7 +2097,7 @@ oLink.Save
                         using var docJson = JsonDocument.Parse(File.ReadAllText(configPath));
                         if (docJson.RootElement.TryGetProperty("Language", out var langProp))
                         {
-                            lang = langProp.GetString() ?? this.DetectSystemLanguage();
+                            lang = langProp.GetString() ?? DetectSystemLanguage();
                         }
                     }
                 }
@@ -2091,7 +2152,7 @@ oLink.Save
         {
             try
             {
-                string lang = this.DetectSystemLanguage();
+                string lang = DetectSystemLanguage();
                 try
                 {
                     string configPath = Path.Combine(
@@ -2102,7 +2163,7 @@ oLink.Save
                         using var docJson = JsonDocument.Parse(File.ReadAllText(configPath));
                         if (docJson.RootElement.TryGetProperty("Language", out var langProp))
                         {
-                            lang = langProp.GetString() ?? this.DetectSystemLanguage();
+                            lang = langProp.GetString() ?? DetectSystemLanguage();
                         }
                     }
                 }
@@ -2178,6 +2239,7 @@ oLink.Save
                     if (webView.CoreWebView2 != null)
                     {
                         try { webView.CoreWebView2.WebMessageReceived -= CoreWebView2_WebMessageReceived; } catch { }
+                        try { webView.CoreWebView2.WebMessageReceived -= WebView_WebMessageReceived; } catch { }
                         try { webView.CoreWebView2.NavigationCompleted -= CoreWebView2_NavigationCompleted; } catch { }
                         try { webView.CoreWebView2.NewWindowRequested -= CoreWebView2_NewWindowRequested; } catch { }
                         try { webView.CoreWebView2.Stop(); } catch { }

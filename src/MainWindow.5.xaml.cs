@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.HttpLogging;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.FileProviders.Physical;
 using Microsoft.Web.WebView2.Core;
-using WinForms = System.Windows.Forms;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
@@ -216,7 +215,7 @@ namespace BrinoRio
                 string email = message.Substring(sepIdx + 1).Trim();
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
-                    var res = await BrinoRio.Services.LicenseManager.Instance.RequestPixOtpAsync(email);
+                    (bool ok, string msg, string email) res = await BrinoRio.Services.LicenseManager.Instance.RequestPixOtpAsync(email);
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         try
@@ -241,7 +240,7 @@ namespace BrinoRio
                 string code = parts.Length > 1 ? parts[1].Trim() : "";
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
-                    var res = await BrinoRio.Services.LicenseManager.Instance.VerifyPixOtpAsync(email, code);
+                    (bool ok, string msg) res = await BrinoRio.Services.LicenseManager.Instance.VerifyPixOtpAsync(email, code);
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
                         try
@@ -926,6 +925,16 @@ namespace BrinoRio
                     }
                     break;
             }
+        }
+
+        /// <summary>
+        /// The upgrade offered in-app is the Store's own purchase dialog for PRO; trialDays and
+        /// campaign name the offer in the analytics event. Nothing is granted here.
+        /// </summary>
+        private async Task<(bool success, string message, bool alreadyPurchased)> ShowInAppTrialUpgrade(int trialDays, string campaign)
+        {
+            _ = BrinoRio.Core.Analytics.GlobalAnalytics.SendEventAsync("in_app_trial_upgrade_shown", new { trialDays, campaign });
+            return await BrinoRio.Services.MicrosoftStoreManager.Instance.PurchaseProductAsync();
         }
     }
 }

@@ -34,6 +34,18 @@ namespace BrinoRio
         private static readonly bool _cachedIsIntelCpu = PawnIoInstaller.IsIntelCpu();
         private static DateTime _lastBrowserLaunchTime = DateTime.MinValue;
 
+        // What the markup compiler would generate for MainWindow.xaml; InitializeComponent below
+        // creates these.
+        private bool _contentLoaded;
+        internal TaskbarIcon TrayIcon;
+        internal Grid MainGrid;
+        internal MenuItem TrayMenuItem_OpenPanel;
+        internal MenuItem TrayMenuItem_Wallpaper;
+        internal MenuItem TrayMenuItem_ClockMode;
+        internal MenuItem TrayMenuItem_SleepMode;
+        internal MenuItem TrayMenuItem_FullscreenFps;
+        internal MenuItem TrayMenuItem_Exit;
+
         /// <summary>
         /// Builds the window in code rather than from markup. The _contentLoaded guard makes a
         /// second call a no-op, so handlers are never attached twice. The tray icon becomes a child
@@ -437,6 +449,14 @@ namespace BrinoRio
                 if (!BrinoRio.Core.Bootstrap.PawnIoInstaller.IsPawnIoDeviceWorking())
                 {
                     await BrinoRio.Core.Bootstrap.PawnIoInstaller.InstallPawnIoSilentlyAsync();
+                    // A reboot left pending while the CPU temperature still reads nothing is
+                    // what the scheduler reports as resolved once a reading comes back.
+                    if (config != null)
+                    {
+                        float cpuTemp = (float)(HardwareSensorProvider.Instance?.CpuTemp ?? 0);
+                        config.RebootPendingCpuTemp = BrinoRio.Core.Bootstrap.PawnIoInstaller.IsRebootRequired(cpuTemp > 0);
+                        this.SaveConfig();
+                    }
                 }
 
                 ((App)Application.Current).ServiceProvider?.GetService<BrinoRio.Core.Diagnostics.SystemDiagnostics>()?.FixFirewallSilently();
@@ -472,7 +492,7 @@ namespace BrinoRio
         /// broadcast to connected devices. Each log write has its own try, so a failed write never
         /// stops the sequence.
         /// </summary>
-        private void ShowAchievementModal()
+        public void ShowAchievementModal()
         {
             try
             {

@@ -346,7 +346,7 @@ namespace BrinoRio
             catch (Exception ex)
             {
                 TelemetryLogger.LogDeduplicatedWarning("config_io",
-                    $"LoadConfig failed: {ex.Message}", windowSeconds: 30);
+                    $"LoadConfig failed: {ex.Message}", cooldownSeconds: 30);
                 // Any failure part way through discards whatever was loaded, and the app continues
                 // with defaults.
                 config = new AppConfig();
@@ -369,7 +369,7 @@ namespace BrinoRio
             {
                 // Repeated failures inside the 30-second window are logged only once.
                 TelemetryLogger.LogDeduplicatedWarning("config_io",
-                    $"SaveConfig failed: {ex.Message}", windowSeconds: 30);
+                    $"SaveConfig failed: {ex.Message}", cooldownSeconds: 30);
             }
         }
 
