@@ -13,15 +13,6 @@ using BrinoRio.Core.Transport;
 
 namespace BrinoRio.Services
 {
-    // Structure for storing device and purchase entitlements
-    public class LicenseState
-    {
-        public bool IsPro { get; set; } = false;
-        public bool HasSentinel { get; set; } = false;
-        public string OrderId { get; set; }
-        public string EntitlementToken { get; set; }
-    }
-
     // Manager that maintains the entitlement cache in an encrypted file
     public class LicenseManager
     {
@@ -29,7 +20,7 @@ namespace BrinoRio.Services
         public static LicenseManager Instance => _instance.Value;
 
         private const string EntitlementSecret = "<ENTITLEMENT_SECRET>";
-        private const string BackendBaseUrl = "https://license-backend.example/api/v1";
+        internal const string BackendBaseUrl = "https://license-backend.example/api/v1";
         private const string MicrosoftStoreOrderId = "MSSTORE_PURCHASE";
 
         private static readonly byte[] s_entropy = Encoding.UTF8.GetBytes("<ENTROPY_PLACEHOLDER>");
