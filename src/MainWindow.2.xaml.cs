@@ -1,4 +1,3 @@
-using BrinoRio.Core.Settings;
 using BrinoRio.Core.Transport;
 using BrinoRio.Services;
 using BrinoRio.Core.Models;

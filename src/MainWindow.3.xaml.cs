@@ -942,7 +942,7 @@ namespace BrinoRio
                             {
                                 string normalizedHotkey = DevicePriorityHelper.NormalizeOverlayHotkey(hEl.GetString());
                                 config.OverlayHotkey = normalizedHotkey;
-                                OverlayManager.Instance.UpdateHotkey(normalizedHotkey);
+                                RegisterOverlayHotkey(normalizedHotkey);
                             }
 
                             SaveConfig();
@@ -953,8 +953,8 @@ namespace BrinoRio
                     case "toggleOverlay":
                         {
                             bool isEnabled = doc.RootElement.TryGetProperty("value", out var val) && val.GetBoolean();
-                            OverlayManager.Instance.SetOverlayEnabled(isEnabled);
-                            OverlayManager.Instance.LoadAndApplySettings(config.OverlaySettings);
+                            OverlayManager.Instance.ToggleOverlay(isEnabled);
+                            OverlayManager.Instance.UpdateSettings(config.OverlaySettings);
                             config.OverlaySettings.IsEnabled = isEnabled;
                             SaveConfig();
                         }
@@ -1347,7 +1347,7 @@ namespace BrinoRio
                             string themeId = doc.RootElement.GetProperty("themeId").GetString();
                             if (RateUsService.Instance.ClaimAchievementTheme(themeId))
                             {
-                                config.RateUsClaimState = RateUsService.Instance.GetClaimState();
+                                config.RateUsClaimState = RateUsService.Instance.AchievementClaimedSku;
                                 SaveConfig();
                                 ShowAchievementToast();
 
@@ -1511,8 +1511,8 @@ namespace BrinoRio
                                             finalProSku = (validSkuRaw == "pro" || validSkuRaw == "premium" || validSkuRaw.ToLower().Contains("pro"))
                                                           ? "dranedex_pro" : "dranedex_sentinel";
 
-                                            await LicenseManager.Instance.RefreshEntitlementAsync(attemptExpiredRecovery: true);
-                                            bool isCurrentlyActive = LicenseManager.Instance.IsProActive;
+                                            await LicenseManager.Instance.FetchRemoteUnlocksAsync();
+                                            bool isCurrentlyActive = LicenseManager.Instance.IsPro;
                                             
                                             string finalMessage = isCurrentlyActive
                                                 ? $"License activated successfully within the 30-day period! SKU: {finalProSku}"
@@ -1604,7 +1604,7 @@ namespace BrinoRio
                                 string releaseUrl = doc.RootElement.TryGetProperty("releaseUrl", out var rurlEl) && rurlEl.ValueKind == JsonValueKind.String ? rurlEl.GetString() ?? "" : "";
                                 string minSupportedVersion = doc.RootElement.TryGetProperty("minSupportedVersion", out var minEl) && minEl.ValueKind == JsonValueKind.String ? minEl.GetString() ?? "0.0" : "0.0";
 
-                                UpdateManager.Instance.Initialize(
+                                UpdateCheckService.Instance.Initialize(
                                     versionEl.GetString()!,
                                     titleEl.GetString()!,
                                     doc.RootElement.TryGetProperty("body", out var bodyEl) ? bodyEl.GetString() : "",
@@ -1616,7 +1616,7 @@ namespace BrinoRio
                                     storeUrl,
                                     releaseUrl,
                                     minSupportedVersion);
-                                UpdateManager.Instance.ShowUpdateOnDesktop();
+                                UpdateCheckService.Instance.ShowUpdateOnDesktop();
                             }
                         }
                         break;
@@ -1676,7 +1676,8 @@ namespace BrinoRio
                             config.ShowRateUsPopup = false;
 
                             SaveConfig();
-                            RateUsService.Instance.ConfirmFeedback();
+                            if (hasRatedStore) RateUsService.Instance.SetRatedStore();
+                            if (!string.IsNullOrEmpty(feedback)) RateUsService.Instance.SetSentSupportFeedback();
                             SendStateToWeb();
                         }
                         break;

@@ -34,18 +34,14 @@ using System.Net.NetworkInformation;
 using BrinoRio.Services;
 using BrinoRio.Core.Providers;
 using BrinoRio.Core.Models;
-using BrinoRio.Core.Logic;
 using BrinoRio.Core.Services;
 using BrinoRio.Core.Transport;
-using Applications = BrinoRio.Core.Applications;
 using Services = BrinoRio.Core.Services;
 using Diagnostics = BrinoRio.Core.Diagnostics;
 using Analytics = BrinoRio.Core.Analytics;
 using Transport = BrinoRio.Core.Transport;
 using Providers = BrinoRio.Core.Providers;
 using Models = BrinoRio.Core.Models;
-using Logic = BrinoRio.Core.Logic;
-using BrinoRio.Core.Recording;
 using System.Security.Cryptography;
 using Microsoft.Toolkit.Uwp.Notifications;
 using H.NotifyIcon.Core;
@@ -888,12 +884,9 @@ namespace BrinoRio
                     {
                         System.Threading.Tasks.Task.Run(async () =>
                         {
-                            bool success = await Services.LowLatencyManager.Instance.SetupIndependentAdminServiceAsync();
-                            if (success)
-                            {
-                                await Services.LowLatencyManager.Instance.EnableGamingModeAsync();
-                            }
-                            System.Windows.Application.Current.Dispatcher.Invoke(() => this.SendStateToWeb());
+                            // Gaming mode, autostart, the PawnIO driver, the firewall and the sensors;
+                            // the panel is refreshed when it ends.
+                            await RunSystemFixAsync();
                         });
                     }
                     else

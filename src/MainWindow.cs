@@ -17,11 +17,9 @@ using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using Microsoft.Web.WebView2.Wpf;
-using BrinoRio.Core.Communication;
 using BrinoRio.Core.Services;
 using BrinoRio.Core.Diagnostics;
 using BrinoRio.Core.Providers;
-using BrinoRio.Core.Network;
 using BrinoRio.Core;
 
 namespace BrinoRio
@@ -406,7 +404,7 @@ namespace BrinoRio
             {
                 // Any failure of the review request is swallowed. The web panel then receives no
                 // store_review_result.
-                var result = await CrossPlatformHelper.RequestStoreReviewAsync();
+                var result = await MicrosoftStoreManager.Instance.RequestStoreReviewAsync();
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     try
@@ -453,7 +451,7 @@ namespace BrinoRio
                     // what the scheduler reports as resolved once a reading comes back.
                     if (config != null)
                     {
-                        float cpuTemp = (float)(HardwareSensorProvider.Instance?.CpuTemp ?? 0);
+                        float cpuTemp = HardwareSensorProvider.Instance?.CpuTemp ?? 0;
                         config.RebootPendingCpuTemp = BrinoRio.Core.Bootstrap.PawnIoInstaller.IsRebootRequired(cpuTemp > 0);
                         this.SaveConfig();
                     }
