@@ -884,9 +884,9 @@ namespace BrinoRio
                     {
                         System.Threading.Tasks.Task.Run(async () =>
                         {
-                            // Gaming mode, autostart, the PawnIO driver, the firewall and the sensors;
-                            // the panel is refreshed when it ends.
+                            // Gaming mode, autostart, the PawnIO driver, the firewall and the sensors.
                             await RunSystemFixAsync();
+                            System.Windows.Application.Current.Dispatcher.Invoke(() => this.SendStateToWeb());
                         });
                     }
                     else
