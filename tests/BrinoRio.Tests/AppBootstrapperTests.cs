@@ -17,8 +17,6 @@ public class AppBootstrapperTests
     /// </summary>
     private static WebApplication BuildHost(int port)
     {
-        // LocalApplicationData reads as empty here until its folder exists.
-        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
         string root = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(root, "wwwroot"));
         File.WriteAllText(Path.Combine(root, "wwwroot", "server_ui.html"), "<html>panel</html>");

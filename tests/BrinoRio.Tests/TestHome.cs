@@ -14,7 +14,11 @@ internal static class TestHome
         string home = Path.Combine(Path.GetTempPath(), "BrinoRio.Tests." + Environment.ProcessId);
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        // LocalApplicationData reads as empty, and the program's files land beside the tests,
+        // until this folder exists.
+        string dataHome = Path.Combine(home, ".local", "share");
+        Directory.CreateDirectory(dataHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
     }
 }

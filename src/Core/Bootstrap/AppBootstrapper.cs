@@ -29,16 +29,21 @@ public class AppBootstrapper
         var host = BuildHost(CreateHostBuilder(8000, AppContext.BaseDirectory));
         host.Start();
 
+        // App.xaml declares nothing to load, so App has no InitializeComponent.
         var app = new App { ServiceProvider = host.Services };
-        app.InitializeComponent();
         new SplashWindow().Show();
 
         // The splash was the first window, so the application would take it as its main window.
         var mainWindow = new MainWindow();
         app.MainWindow = mainWindow;
         mainWindow.InitializeServer();
-        // InitializeServer hides the window for a start in the tray; any other start shows it.
-        if (mainWindow.Visibility != Visibility.Hidden) mainWindow.Show();
+        // InitializeServer hides the window for a start in the tray; any other start shows it,
+        // maximized as the window is restored from the tray.
+        if (mainWindow.Visibility != Visibility.Hidden)
+        {
+            mainWindow.WindowState = WindowState.Maximized;
+            mainWindow.Show();
+        }
 
         app.Run();
         host.StopAsync().GetAwaiter().GetResult();
