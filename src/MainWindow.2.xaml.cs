@@ -435,7 +435,7 @@ public partial class MainWindow : Window
 
             // Check for updates silently in the background on launch
             CheckForUpdatesAsync();
-            BackgroundStartupMigrationAsync();
+            SyncStartupStateWithWindowsAsync();
 
             // A hidden start creates no WebView and starts the idle timer; the WebView is created
             // only for a visible start.
