@@ -5,16 +5,19 @@ namespace LibreHardwareMonitor.Hardware;
 
 /// <summary>
 /// CPU load from the counters of /proc/stat, taken between two updates (the first update measures
-/// from boot). The temperature comes from /sys/class/thermal, the package zone when there is one.
+/// from boot), and the clock of each logical CPU from /proc/cpuinfo. The temperature comes from
+/// /sys/class/thermal, the package zone when there is one.
 /// </summary>
 internal class ProcCpu : IHardware
 {
     internal const string StatPath = "/proc/stat";
+    private const string CpuInfoPath = "/proc/cpuinfo";
     private const string ThermalPath = "/sys/class/thermal";
 
     private readonly Sensor _total = new("CPU Total", SensorType.Load);
     private readonly Sensor _coreMax = new("CPU Core Max", SensorType.Load);
     private readonly Sensor _package = new("CPU Package", SensorType.Temperature);
+    private readonly Sensor[] _clocks;
     private readonly string? _thermalZone;
     private readonly Dictionary<string, (ulong Idle, ulong Total)> _previous = new();
 
@@ -25,7 +28,11 @@ internal class ProcCpu : IHardware
             var zones = Directory.GetDirectories(ThermalPath, "thermal_zone*").Where(z => File.Exists(Path.Combine(z, "temp"))).OrderBy(z => z).ToList();
             _thermalZone = zones.FirstOrDefault(z => ReadText(Path.Combine(z, "type")) == "x86_pkg_temp") ?? zones.FirstOrDefault();
         }
-        Sensors = _thermalZone == null ? new ISensor[] { _total, _coreMax } : new ISensor[] { _total, _coreMax, _package };
+        _clocks = ReadClocks().Select((_, i) => new Sensor($"CPU Core #{i + 1}", SensorType.Clock)).ToArray();
+        var sensors = new List<ISensor> { _total, _coreMax };
+        sensors.AddRange(_clocks);
+        if (_thermalZone != null) sensors.Add(_package);
+        Sensors = sensors.ToArray();
     }
 
     public HardwareType HardwareType => HardwareType.Cpu;
@@ -50,11 +57,22 @@ internal class ProcCpu : IHardware
         }
         _coreMax.Value = coreMax;
 
+        float[] clocks = ReadClocks();
+        for (int i = 0; i < _clocks.Length && i < clocks.Length; i++) _clocks[i].Value = clocks[i];
+
         if (_thermalZone != null && int.TryParse(ReadText(Path.Combine(_thermalZone, "temp")), out int milliDegrees))
         {
             _package.Value = milliDegrees / 1000f;
         }
     }
+
+    /// <summary>
+    /// MHz of each logical CPU; empty where the kernel gives none (some ARM machines).
+    /// </summary>
+    private static float[] ReadClocks() =>
+        File.Exists(CpuInfoPath)
+            ? File.ReadLines(CpuInfoPath).Where(l => l.StartsWith("cpu MHz")).Select(l => float.Parse(l.Split(':')[1], System.Globalization.CultureInfo.InvariantCulture)).ToArray()
+            : Array.Empty<float>();
 
     private static string? ReadText(string path)
     {

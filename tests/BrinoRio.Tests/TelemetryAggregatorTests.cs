@@ -18,6 +18,7 @@ public class TelemetryAggregatorTests
         await aggregator.CollectSlowAsync(data);
 
         Assert.InRange(data.Cpu.Load, 0.1f, 100f);
+        Assert.True(data.Cpu.Clock > 0);
         Assert.True(data.Ram.TotalGb > 0);
         Assert.InRange(data.Ram.UsedGb, 0.1, data.Ram.TotalGb);
         Assert.InRange(data.Ram.Percent, 0.1f, 100f);

@@ -70,8 +70,9 @@ public class HardwareSensorProvider
                     data.Cpu.MaxCoreLoad = Round(First(hardware, SensorType.Load, "CPU Core Max"));
                     // Intel names the package sensor "CPU Package", AMD "Core (Tctl/Tdie)".
                     data.Cpu.Temp = Round(First(hardware, SensorType.Temperature, "CPU Package", "Core (Tctl"));
-                    // Hybrid Intel CPUs name their cores "P-Core #n" and "E-Core #n".
-                    data.Cpu.Clock = Math.Round(Values(hardware, SensorType.Clock, "Core #", "P-Core #", "E-Core #").DefaultIfEmpty().Max());
+                    // Intel names its core clocks "CPU Core #n" ("P-Core #n" and "E-Core #n" on hybrid
+                    // CPUs), AMD "Core #n".
+                    data.Cpu.Clock = Math.Round(Values(hardware, SensorType.Clock, "CPU Core", "Core #", "P-Core #", "E-Core #").DefaultIfEmpty().Max());
                     data.Cpu.Power = Round(First(hardware, SensorType.Power, "CPU Package", "Package"));
                 }
                 else if (hardware.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel)
@@ -105,7 +106,8 @@ public class HardwareSensorProvider
             double readBytes = 0, writeBytes = 0;
             foreach (IHardware hardware in _computer.Hardware)
             {
-                if (hardware.HardwareType == HardwareType.Memory)
+                // The library also lists each memory module as Memory hardware, without these sensors.
+                if (hardware.HardwareType == HardwareType.Memory && hardware.Sensors.Any(s => s.SensorType == SensorType.Data && s.Name == "Memory Used"))
                 {
                     hardware.Update();
                     float used = First(hardware, SensorType.Data, "Memory Used");
