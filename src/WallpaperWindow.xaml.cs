@@ -72,8 +72,8 @@ public partial class WallpaperWindow : Window
                 _navigationCompletedHandler = (s, e) =>
                 {
                     // Runs after every successful navigation, reloads included. Page state is lost
-                    // on reload, so theme, resolution, sensor and custom settings are all pushed
-                    // again.
+                    // on reload, so theme, resolution, sensor and custom settings and the pause
+                    // are all pushed again.
                     if (e.IsSuccess && !string.IsNullOrEmpty(_pendingTheme) && !_isDisposed && !_isDisposing)
                     {
                         // Restaura de imediato escala, contorno e fundo após recarregamento da navegação
@@ -110,8 +110,8 @@ public partial class WallpaperWindow : Window
     }
 
     /// <summary>
-    /// Pushes WallpaperManager's resolution, sensor and custom overlay settings to the page. Runs
-    /// after every navigation and whenever WallpaperManager changes a setting.
+    /// Pushes WallpaperManager's resolution, sensor and custom overlay settings and its pause to
+    /// the page. Runs after every navigation and whenever WallpaperManager changes a setting.
     /// </summary>
     public void ApplyWallpaperSettings()
     {
@@ -126,6 +126,7 @@ public partial class WallpaperWindow : Window
         string cmJson = string.IsNullOrWhiteSpace(BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson) ? "{}" : BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson;
         string customScript = $"if (typeof window.applyCustomWallpaperConfig === 'function') window.applyCustomWallpaperConfig('{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayStyle}', '{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayPosition}', '{BrinoRio.Services.WallpaperManager.Instance.CustomColor}', '{BrinoRio.Services.WallpaperManager.Instance.CustomBgStyle}', {(BrinoRio.Services.WallpaperManager.Instance.CustomShowFps ? "true" : "false")}, {BrinoRio.Services.WallpaperManager.Instance.CustomX.ToString(CultureInfo.InvariantCulture)}, {BrinoRio.Services.WallpaperManager.Instance.CustomY.ToString(CultureInfo.InvariantCulture)}, '{BrinoRio.Services.WallpaperManager.Instance.CustomShadowStyle}', {cmJson});";
         ExecuteScript(customScript);
+        SetPaused(BrinoRio.Services.WallpaperManager.Instance.IsAnimationPaused);
     }
 
     /// <summary>

@@ -73,6 +73,12 @@ namespace BrinoRio.Services
         public bool IsPaused { get; private set; }
 
         /// <summary>
+        /// Whether the pages should stand still: paused by the user or by a running game. A page
+        /// forgets it on every navigation, so WallpaperWindow pushes it again after each one.
+        /// </summary>
+        public bool IsAnimationPaused => IsPaused || _pausedForGame;
+
+        /// <summary>
         /// True while wallpaper windows are on the desktop, whether enabled or for a timed preview.
         /// </summary>
         public bool IsPreviewActive => _windows is { Count: > 0 };
@@ -460,7 +466,7 @@ namespace BrinoRio.Services
         private void ApplyPause()
         {
             if (_windows == null) return;
-            foreach (var (window, _) in _windows) window.SetPaused(IsPaused || _pausedForGame);
+            foreach (var (window, _) in _windows) window.SetPaused(IsAnimationPaused);
         }
 
         /// <summary>
