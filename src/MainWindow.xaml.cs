@@ -230,6 +230,9 @@ namespace BrinoRio
                 }
                 catch { }
             }
+            // A start in the tray never shows the window, so its grid never loads and the icon
+            // would wait for that; it is created here, without slowing the process down.
+            try { TrayIcon.ForceCreate(enablesEfficiencyMode: false); } catch { }
             SetupSingleInstanceWatcher();
 
             // Aplicar idioma no overlay ANTES de inicializar (FPS na tela precisa saber o idioma exibido)
