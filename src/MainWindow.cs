@@ -53,6 +53,7 @@ namespace BrinoRio
         {
             if (_contentLoaded) return;
             _contentLoaded = true;
+            Title = appName;
 
             Closing += Window_Closing;
             StateChanged += Window_StateChanged;
