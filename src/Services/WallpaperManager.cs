@@ -513,18 +513,9 @@ namespace BrinoRio.Services
         private static string PageUrl(string theme) => $"http://127.0.0.1:8000/sensor_panel.html?theme={Uri.EscapeDataString(theme)}";
 
         /// <summary>
-        /// The language chosen in the app (config.json), else the system's.
+        /// The language chosen in the app, else the system's.
         /// </summary>
-        private static string AppLanguage()
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppDataDir, "config.json")));
-                if (doc.RootElement.TryGetProperty("Language", out var lang) && !string.IsNullOrWhiteSpace(lang.GetString())) return lang.GetString()!;
-            }
-            catch { }
-            return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-        }
+        private static string AppLanguage() => MainWindow.Instance?.config?.Language ?? MainWindow.DetectSystemLanguage();
 
         /// <summary>
         /// The window behind the desktop icons. Message 0x052C makes Progman create the WorkerW
