@@ -67,13 +67,13 @@ public class HardwareSensorProvider
                 {
                     hardware.Update();
                     data.Cpu.Load = Round(First(hardware, SensorType.Load, "CPU Total"));
-                    data.Cpu.MaxCoreLoad = Round(First(hardware, SensorType.Load, "CPU Core Max"));
+                    data.Cpu.MaxCoreLoad = Math.Round(First(hardware, SensorType.Load, "CPU Core Max"), 1);
                     // Intel names the package sensor "CPU Package", AMD "Core (Tctl/Tdie)".
                     data.Cpu.Temp = Round(First(hardware, SensorType.Temperature, "CPU Package", "Core (Tctl"));
                     // Intel names its core clocks "CPU Core #n" ("P-Core #n" and "E-Core #n" on hybrid
                     // CPUs), AMD "Core #n".
                     data.Cpu.Clock = Math.Round(Values(hardware, SensorType.Clock, "CPU Core", "Core #", "P-Core #", "E-Core #").DefaultIfEmpty().Max());
-                    data.Cpu.Power = Round(First(hardware, SensorType.Power, "CPU Package", "Package"));
+                    data.Cpu.Power = Math.Round(First(hardware, SensorType.Power, "CPU Package", "Package"), 1);
                 }
                 else if (hardware.HardwareType is HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel)
                 {
@@ -81,13 +81,13 @@ public class HardwareSensorProvider
                     gpus.Add(new GpuData
                     {
                         Load = Round(First(hardware, SensorType.Load, "GPU Core")),
-                        Temperature = Round(First(hardware, SensorType.Temperature, "GPU Core")),
-                        TemperatureHotspot = Round(First(hardware, SensorType.Temperature, "GPU Hot Spot")),
+                        Temperature = Math.Round(First(hardware, SensorType.Temperature, "GPU Core"), 1),
+                        TemperatureHotspot = Math.Round(First(hardware, SensorType.Temperature, "GPU Hot Spot"), 1),
                         VramUsage = Math.Round(First(hardware, SensorType.SmallData, "GPU Memory Used")),
                         VramTotal = Math.Round(First(hardware, SensorType.SmallData, "GPU Memory Total")),
                         Clock = Math.Round(First(hardware, SensorType.Clock, "GPU Core")),
-                        Power = Round(First(hardware, SensorType.Power, "GPU Package", "GPU Power")),
-                        Fan = Round(First(hardware, SensorType.Control, "GPU Fan"))
+                        Power = Math.Round(First(hardware, SensorType.Power, "GPU Package", "GPU Power"), 1),
+                        Fan = Math.Round(First(hardware, SensorType.Control, "GPU Fan"), 1)
                     });
                 }
             }
@@ -112,8 +112,8 @@ public class HardwareSensorProvider
                     hardware.Update();
                     float used = First(hardware, SensorType.Data, "Memory Used");
                     data.Ram.Percent = Round(First(hardware, SensorType.Load, "Memory"));
-                    data.Ram.UsedGb = Round(used);
-                    data.Ram.TotalGb = Round(used + First(hardware, SensorType.Data, "Memory Available"));
+                    data.Ram.UsedGb = Math.Round(used, 1);
+                    data.Ram.TotalGb = Math.Round(used + First(hardware, SensorType.Data, "Memory Available"), 1);
                 }
                 else if (hardware.HardwareType == HardwareType.Storage)
                 {
@@ -140,5 +140,8 @@ public class HardwareSensorProvider
     private static float First(IHardware hardware, SensorType type, params string[] namePrefixes) =>
         Values(hardware, type, namePrefixes).FirstOrDefault();
 
+    /// <summary>
+    /// Rounds a float field to one decimal; the double fields round with Math.Round in their own type.
+    /// </summary>
     private static float Round(float value) => MathF.Round(value, 1);
 }

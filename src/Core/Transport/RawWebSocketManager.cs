@@ -236,6 +236,8 @@ public class RawWebSocketManager
         try
         {
             var buffer = new byte[16 * 1024];
+            // A message longer than the buffer arrives in several frames; they are gathered here.
+            using var message = new MemoryStream();
             while (true)
             {
                 var result = await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), context.RequestAborted);
@@ -249,9 +251,14 @@ public class RawWebSocketManager
                     break;
                 }
 
+                message.Write(buffer, 0, result.Count);
+                if (!result.EndOfMessage) continue;
+                byte[] received = message.ToArray();
+                message.SetLength(0);
+
                 if (result.MessageType == WebSocketMessageType.Text)
                 {
-                    var rawMsg = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    var rawMsg = Encoding.UTF8.GetString(received);
                     
                     if (rawMsg.StartsWith("Remote_"))
                     {
