@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using Microsoft.Web.WebView2.Core; // Por causa do CoreWebView2
 using Microsoft.Web.WebView2.Wpf; // Por causa do WebView2
@@ -67,6 +68,13 @@ public partial class WallpaperWindow : Window
                 WallpaperWebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                 WallpaperWebView.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 WallpaperWebView.CoreWebView2.Settings.IsZoomControlEnabled = false;
+
+                // The theme pictures lie on disk outside what the server serves; each folder gets
+                // a host of its own, mapped before the first navigation so the page can load them.
+                foreach (var (host, folder) in PictureFolders())
+                {
+                    if (Directory.Exists(folder)) WallpaperWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(host, folder, CoreWebView2HostResourceAccessKind.Allow);
+                }
 
                 // Handler de navegação concluída
                 _navigationCompletedHandler = (s, e) =>
@@ -139,15 +147,46 @@ public partial class WallpaperWindow : Window
 
         if (_isInitialized && WallpaperWebView.CoreWebView2 != null)
         {
+            string picture = PictureUrl(theme);
             string script = $@"
-                    if (typeof window.applyTheme === 'function') window.applyTheme('{theme}');
-                    else if (typeof applyTheme === 'function') applyTheme('{theme}');
+                    if (typeof window.applyTheme === 'function') window.applyTheme('{theme}', '{picture}');
+                    else if (typeof applyTheme === 'function') applyTheme('{theme}', '{picture}');
                     if (typeof window.applyLanguage === 'function') window.applyLanguage('{lang}');
                     else if (typeof applyLanguage === 'function') applyLanguage('{lang}');
                 ";
             // Fire-and-forget: the script result and any script error are never observed.
             WallpaperWebView.CoreWebView2.ExecuteScriptAsync(script);
         }
+    }
+
+    /// <summary>
+    /// The folders GetThemeWallpaperPath looks in (app folder, the user's pictures, the working
+    /// directory), each with the virtual host that reaches it.
+    /// </summary>
+    private static (string Host, string Folder)[] PictureFolders() => new[]
+    {
+        ("app.brinorio.example", AppDomain.CurrentDomain.BaseDirectory),
+        ("data.brinorio.example", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrinoRio")),
+        ("cwd.brinorio.example", Directory.GetCurrentDirectory())
+    };
+
+    /// <summary>
+    /// The URL of the theme's picture (the one DesktopWallpaperService sets as the Windows
+    /// wallpaper), or empty when it has none. The file time in the query makes a new upload under
+    /// the same name load again.
+    /// </summary>
+    private static string PictureUrl(string theme)
+    {
+        string? path = BrinoRio.Services.DesktopWallpaperService.Instance.GetThemeWallpaperPath(theme);
+        if (path == null) return string.Empty;
+        foreach (var (host, folder) in PictureFolders())
+        {
+            string relative = Path.GetRelativePath(folder, path);
+            if (relative.StartsWith("..") || Path.IsPathRooted(relative)) continue;
+            string urlPath = string.Join("/", relative.Split(Path.DirectorySeparatorChar).Select(Uri.EscapeDataString));
+            return $"https://{host}/{urlPath}?v={File.GetLastWriteTimeUtc(path).Ticks}";
+        }
+        return string.Empty;
     }
 
     /// <summary>
