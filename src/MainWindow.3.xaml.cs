@@ -1224,7 +1224,8 @@ namespace BrinoRio
                             {
                                 Process.Start(new ProcessStartInfo
                                 {
-                                    FileName = diagScript,
+                                    FileName = "powershell.exe",
+                                    Arguments = $"-ExecutionPolicy Bypass -File \"{diagScript}\"",
                                     UseShellExecute = true,
                                     Verb = "runas"
                                 });
@@ -1240,7 +1241,8 @@ namespace BrinoRio
                         {
                             Process.Start(new ProcessStartInfo
                             {
-                                FileName = Path.Combine(AppContext.BaseDirectory, "CHECKDEBUG.ps1"),
+                                FileName = "powershell.exe",
+                                Arguments = $"-ExecutionPolicy Bypass -File \"{Path.Combine(AppContext.BaseDirectory, "CHECKDEBUG.ps1")}\"",
                                 UseShellExecute = true,
                                 Verb = "runas"
                             });
@@ -1259,7 +1261,8 @@ namespace BrinoRio
                         {
                             Process.Start(new ProcessStartInfo
                             {
-                                FileName = Path.Combine(AppContext.BaseDirectory, "CHECKDEBUG.ps1"),
+                                FileName = "powershell.exe",
+                                Arguments = $"-ExecutionPolicy Bypass -File \"{Path.Combine(AppContext.BaseDirectory, "CHECKDEBUG.ps1")}\"",
                                 UseShellExecute = true,
                                 Verb = "runas"
                             });
