@@ -1,4 +1,5 @@
 using System.Management;
+using LibreHardwareMonitor.Hardware;
 
 namespace BrinoRio.Services
 {

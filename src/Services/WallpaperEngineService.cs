@@ -2,6 +2,7 @@ using System.Windows;
 using Windows.UI.Shell;
 using System.Text.Json;
 using System.Collections.Generic;
+using LibreHardwareMonitor.Hardware;
 using System.Security.Cryptography;
 using System.Drawing.Imaging;
 

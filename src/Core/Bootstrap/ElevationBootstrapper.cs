@@ -51,7 +51,7 @@ public class ElevationBootstrapper
 
     /// <summary>
     /// Registers the admin task for the current user (a task that runs with the highest
-    /// privileges needs an elevated caller) and applies the fullscreen settings for games.
+    /// privileges needs an elevated caller).
     /// </summary>
     public Task EnableGamingModeAsync() => Task.Run(() =>
     {
@@ -69,7 +69,6 @@ public class ElevationBootstrapper
         definition.Settings.StopIfGoingOnBatteries = false;
         definition.Settings.MultipleInstances = Microsoft.Win32.TaskScheduler.TaskInstancesPolicy.Parallel;
         taskService.RootFolder.RegisterTaskDefinition(AdminTaskName, definition);
-        BrinoRio.Services.OverlayManager.Instance.EnsureWindowsFullscreenOverlayOptimizations();
     });
 
     /// <summary>

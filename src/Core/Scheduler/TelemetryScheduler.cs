@@ -199,6 +199,9 @@ public class TelemetryScheduler : BackgroundService
                                     "Reinicialização do Windows executada com sucesso e leitura de temperatura da CPU restabelecida.",
                                     "Pós-Reboot"
                                 );
+                                // Reported once: the flag goes until the next install leaves a reboot pending.
+                                MainWindow.Instance.config.RebootPendingCpuTemp = false;
+                                MainWindow.Instance.SaveConfig();
                             }
                             else if (PawnIoInstaller.IsRebootRequired(false) && data.Cpu.Temp <= 0)
                             {
