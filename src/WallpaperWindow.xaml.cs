@@ -70,10 +70,11 @@ public partial class WallpaperWindow : Window
                 WallpaperWebView.CoreWebView2.Settings.IsZoomControlEnabled = false;
 
                 // The theme pictures lie on disk outside what the server serves; each folder gets
-                // a host of its own, mapped before the first navigation so the page can load them.
+                // a host of its own, mapped before the first navigation. DenyCors lets the page
+                // show them as images but not read them from script.
                 foreach (var (host, folder) in PictureFolders())
                 {
-                    if (Directory.Exists(folder)) WallpaperWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(host, folder, CoreWebView2HostResourceAccessKind.Allow);
+                    if (Directory.Exists(folder)) WallpaperWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(host, folder, CoreWebView2HostResourceAccessKind.DenyCors);
                 }
 
                 // Handler de navegação concluída
@@ -160,14 +161,15 @@ public partial class WallpaperWindow : Window
     }
 
     /// <summary>
-    /// The folders GetThemeWallpaperPath looks in (app folder, the user's pictures, the working
-    /// directory), each with the virtual host that reaches it.
+    /// The folders GetThemeWallpaperPath looks in (the app's assets, the app's data folder that
+    /// holds the uploaded picture, the working directory's wallpapers), each with the virtual host
+    /// that reaches it. The data folder exists before the mapping: the WebView2 profile is in it.
     /// </summary>
     private static (string Host, string Folder)[] PictureFolders() => new[]
     {
-        ("app.brinorio.example", AppDomain.CurrentDomain.BaseDirectory),
+        ("app.brinorio.example", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wwwroot", "assets")),
         ("data.brinorio.example", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrinoRio")),
-        ("cwd.brinorio.example", Directory.GetCurrentDirectory())
+        ("cwd.brinorio.example", Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "assets", "wallpapers"))
     };
 
     /// <summary>
