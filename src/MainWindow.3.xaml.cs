@@ -237,13 +237,14 @@ namespace BrinoRio
             {
                 if (webView != null && webView.CoreWebView2 != null)
                 {
+                    using var identity = WindowsIdentity.GetCurrent();
                     var stateObj = new
                     {
                         type = "stateUpdate",
                         startMinimized = config.StartMinimized,
                         autoStartEnabled = IsAutoStartEnabled(),
                         enableInactivityReminder = config.EnableInactivityReminder,
-                        isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator),
+                        isAdmin = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator),
                         isFirewallOk = isOk,
                         isIntelCpu = _cachedIsIntelCpu,
                         isPawnIoInstalled = _cachedPawnIoInstalled,
@@ -401,7 +402,8 @@ namespace BrinoRio
                             diagService.SetExternalDiagnostics(isFirewallOk, isPhoneConnected, isPresentMonInstalled);
                         }
 
-                        SendStateToWeb();
+                        // The web view may only be touched on the UI thread.
+                        Dispatcher.Invoke(SendStateToWeb);
                     }
                     catch { }
 
@@ -531,6 +533,8 @@ namespace BrinoRio
 
         private async void CoreWebView2_WebMessageReceived(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
         {
+            // Only the app's own panel may send actions; a page from any other origin is ignored.
+            if (!e.Source.StartsWith("http://127.0.0.1:8000/", StringComparison.OrdinalIgnoreCase)) return;
             string message = e.TryGetWebMessageAsString();
             if (string.IsNullOrEmpty(message)) return;
 
@@ -1306,7 +1310,8 @@ namespace BrinoRio
                             SaveConfig();
                             _ = Task.Run(async () =>
                             {
-                                await new System.Net.Http.HttpClient().PostAsync(
+                                using var http = new System.Net.Http.HttpClient();
+                                await http.PostAsync(
                                     $"http://127.0.0.1:{this.config?.WebPort ?? 55101}/api/tv_mode",
                                     new System.Net.Http.StringContent(JsonSerializer.Serialize(new { isActive = isTv }))
                                 );
@@ -1657,7 +1662,8 @@ namespace BrinoRio
                     case "launchNvidiaSettings":
                         {
                             string nvPath = doc.RootElement.TryGetProperty("nvidiaPath", out var pEl) ? pEl.GetString() : @"C:\Program Files\NVIDIA Corporation\Control Panel Client\nvcplui.exe";
-                            if (!string.IsNullOrEmpty(nvPath) && System.IO.File.Exists(nvPath))
+                            // A path from the message is launched only inside NVIDIA's own folder.
+                            if (!string.IsNullOrEmpty(nvPath) && System.IO.Path.GetFullPath(nvPath).StartsWith(@"C:\Program Files\NVIDIA Corporation\", StringComparison.OrdinalIgnoreCase) && System.IO.File.Exists(nvPath))
                             {
                                 Process.Start(new ProcessStartInfo { FileName = nvPath, UseShellExecute = true });
                             }
@@ -1716,7 +1722,8 @@ namespace BrinoRio
                             Process.Start(new ProcessStartInfo
                             {
                                 FileName = "taskkill.exe",
-                                Arguments = "/F /IM BrinoRio.exe /T",
+                                // Every other instance is killed; this one ends itself once the new one is started.
+                                Arguments = $"/F /IM BrinoRio.exe /T /FI \"PID ne {Environment.ProcessId}\"",
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
                                 WindowStyle = ProcessWindowStyle.Hidden
@@ -1758,6 +1765,7 @@ namespace BrinoRio
                                     WorkingDirectory = AppContext.BaseDirectory
                                 });
                             }
+                            TerminateApplication();
                         }
                         break;
 
@@ -1771,7 +1779,8 @@ namespace BrinoRio
 
                                 if (!string.IsNullOrEmpty(exePath) &&
                                     exePath.IndexOf("WindowsApps", StringComparison.OrdinalIgnoreCase) < 0 &&
-                                    exePath.IndexOf("PowerShell_ise.exe", StringComparison.OrdinalIgnoreCase) < 0)
+                                    exePath.IndexOf("PowerShell_ise.exe", StringComparison.OrdinalIgnoreCase) < 0 &&
+                                    !string.Equals(System.IO.Path.GetFullPath(exePath), System.IO.Path.GetFullPath(installedExe), StringComparison.OrdinalIgnoreCase))
                                 {
                                     System.IO.File.Copy(exePath, installedExe, true);
                                 }

@@ -352,7 +352,7 @@ namespace BrinoRio
                         var rwm = ((App)System.Windows.Application.Current).ServiceProvider?.GetService<RawWebSocketManager>();
                         if (rwm != null)
                         {
-                            rwm.BroadcastAsync(new { type = "ACTIVE_USER_THEME", theme = root.Clone(), forMobile = doMobile, forWeb = doWeb, forWallpaper = true });
+                            rwm.BroadcastAsync(new { type = "ACTIVE_USER_THEME", theme = root.Clone(), forMobile = doMobile, forWeb = doWeb, forWallpaper = doWallpaper });
                         }
 
                         if (doWallpaper)

@@ -389,7 +389,7 @@ namespace BrinoRio
                 if (File.Exists(_configFilePath))
                 {
                     var json = File.ReadAllText(_configFilePath);
-                    var doc = JsonDocument.Parse(json);
+                    using var doc = JsonDocument.Parse(json);
                     // Both Left and Top are required. If either is missing, or GetDouble throws on
                     // a non-number, the default placement below is used.
                     if (doc.RootElement.TryGetProperty("Left", out var l) && doc.RootElement.TryGetProperty("Top", out var t))

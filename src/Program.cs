@@ -88,7 +88,12 @@ public class Program
             SafeLog(logPath, "Creating Mutex...");
             // The Global\ prefix shares the mutex across sessions. The show event below uses
             // Local\, so the wake signal only reaches an instance in the same session.
-            using (Mutex mutex = new Mutex(false, @"Global\BrinoRioSingleInstance"))
+            Mutex? mutex;
+            // An elevated instance's mutex cannot be opened from a non-elevated launch; that
+            // instance is running, so this launch goes on as one that did not get the handle.
+            try { mutex = new Mutex(false, @"Global\BrinoRioSingleInstance"); }
+            catch (UnauthorizedAccessException) { mutex = null; }
+            using (mutex)
             {
                 bool hasHandle = false;
                 try
@@ -96,7 +101,7 @@ public class Program
                     SafeLog(logPath, "Waiting for Mutex...");
                     // Waiting up to 5 seconds gives an instance that is shutting down time to
                     // release the mutex.
-                    hasHandle = mutex.WaitOne(TimeSpan.FromSeconds(5), false);
+                    hasHandle = mutex != null && mutex.WaitOne(TimeSpan.FromSeconds(5), false);
                     SafeLog(logPath, $"Mutex WaitOne returned {hasHandle}");
                 }
                 catch (AbandonedMutexException)
@@ -217,7 +222,7 @@ public class Program
                 {
                     // ReleaseMutex must run on the thread that acquired the mutex. Main does, so a
                     // later launch gets a clean handle instead of an abandoned one.
-                    mutex.ReleaseMutex();
+                    mutex!.ReleaseMutex();
                     SafeLog(logPath, "Mutex released.");
                 }
             }
