@@ -35,8 +35,8 @@ namespace BrinoRio.Core.Engine
 
             foreach (IGameScoreProvider provider in _registry.GetOrderedProviders())
             {
-                // Cancellation is checked between providers and propagates to the caller, unlike
-                // provider errors, which are logged and skipped.
+                // Cancellation, checked between providers or thrown by one, propagates to the caller,
+                // unlike provider errors, which are logged and skipped.
                 cancellationToken.ThrowIfCancellationRequested();
                 evaluatedProviders.Add(provider.Name);
 
@@ -60,6 +60,10 @@ namespace BrinoRio.Core.Engine
                             break;
                         }
                     }
+                }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    throw;
                 }
                 catch (Exception ex)
                 {

@@ -142,8 +142,9 @@ public class RawWebSocketManager
     {
         var set = new HashSet<string>();
         foreach (var items in _clientUnlockedItems.Values)
-            foreach (var item in items)
-                set.Add(item);
+            lock (items)
+                foreach (var item in items)
+                    set.Add(item);
         return set.ToList();
     }
 
@@ -267,7 +268,7 @@ public class RawWebSocketManager
 
                     try
                     {
-                        var doc = JsonDocument.Parse(rawMsg);
+                        using var doc = JsonDocument.Parse(rawMsg);
                         if (doc.RootElement.TryGetProperty("type", out var typeProp))
                         {
                             var msgType = typeProp.GetString();
