@@ -24,6 +24,10 @@ namespace BrinoRio.Services
         private readonly CloudManifestManager _manager;
 
         private Timer _timer;
+        // Guards _timer and _stopped, so a check that ends after Stop, or two checks that end
+        // together, leave at most one timer armed.
+        private readonly object _timerLock = new object();
+        private bool _stopped;
         
         // Firestore manifest URL
         private const string MANIFEST_URL = "https://firestore.googleapis.com/v1/projects/YOUR_PROJECT_ID/databases/(default)/documents/config/manifest";
@@ -39,16 +43,21 @@ namespace BrinoRio.Services
 
         /// <summary>
         /// The first check runs off the caller's thread. Every check schedules the next one in its
-        /// finally block, so polling continues after failures.
+        /// finally block, so polling continues after failures until Stop.
         /// </summary>
         public void Start()
         {
+            lock (_timerLock) _stopped = false;
             Task.Run(() => PerformCheck(force: true));
         }
 
         public void Stop()
         {
-            _timer?.Dispose();
+            lock (_timerLock)
+            {
+                _stopped = true;
+                _timer?.Dispose();
+            }
         }
 
         public async Task PerformCheck(bool force = false)
@@ -206,6 +215,9 @@ namespace BrinoRio.Services
                             if (ann.Display != null && ann.Display.Toast && !state.SeenAnnouncements.Contains(ann.Id) && !state.SeenNews.Contains(ann.Id + "_toast"))
                             {
                                 _notifier.ShowToast(ann);
+                                // Reloaded so that marks saved meanwhile, such as a seen
+                                // announcement, are not overwritten by this copy.
+                                state = _cache.LoadState();
                                 state.SeenNews.Add(ann.Id + "_toast");
                                 // State is saved after each toast, so an exception later in the
                                 // loop does not cause the earlier toasts to show again.
@@ -224,10 +236,15 @@ namespace BrinoRio.Services
 
         private void ScheduleNext(TimeSpan delay)
         {
-            _timer?.Dispose();
-            // One-shot timer with no period. The next run is armed only when a check finishes, so
-            // timer runs never overlap and the ten minutes count from the end of a check.
-            _timer = new Timer(async _ => await PerformCheck(), null, delay, Timeout.InfiniteTimeSpan);
+            lock (_timerLock)
+            {
+                if (_stopped) return;
+                _timer?.Dispose();
+                // One-shot timer with no period. The next run is armed only when a check
+                // finishes, so timer runs never overlap and the ten minutes count from the end of
+                // a check.
+                _timer = new Timer(async _ => await PerformCheck(), null, delay, Timeout.InfiniteTimeSpan);
+            }
         }
     }
 }

@@ -173,9 +173,15 @@ namespace BrinoRio.Services
             try
             {
                 var desktopWallpaper = (IDesktopWallpaper)new DesktopWallpaperClass();
-                desktopWallpaper.SetPosition(position);
-                desktopWallpaper.SetWallpaper(string.IsNullOrWhiteSpace(monitorId) ? null : monitorId, imagePath);
-                Marshal.ReleaseComObject(desktopWallpaper);
+                try
+                {
+                    desktopWallpaper.SetPosition(position);
+                    desktopWallpaper.SetWallpaper(string.IsNullOrWhiteSpace(monitorId) ? null : monitorId, imagePath);
+                }
+                finally
+                {
+                    Marshal.ReleaseComObject(desktopWallpaper);
+                }
 
                 // After the image is set, the shell and the per-user system parameters are told to
                 // refresh.

@@ -197,7 +197,8 @@ public class GameHistoryService
                         Ram = 8.0,
                         SizeMb = 0.01
                     };
-                    item.Sessions.Add(sess);
+                    // Newest first, as RecordSession keeps them.
+                    item.Sessions.Insert(0, sess);
                     
                     // Delete legacy CSV to complete migration
                     try { File.Delete(filePath); } catch { }

@@ -79,7 +79,8 @@ namespace BrinoRio.Services
                     // Re-apply periodically in case the shell resets the taskbar style
                     _refreshTimer = new Timer(_ =>
                     {
-                        if (_isTranslucent) ApplyToAllTaskbars(true);
+                        // Under the lock, a refresh cannot run between a restore and its state.
+                        lock (_lock) if (_isTranslucent) ApplyToAllTaskbars(true);
                     }, null, TimeSpan.FromSeconds(2.5), TimeSpan.FromSeconds(2.5));
                 }
             }
