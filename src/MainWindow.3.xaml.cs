@@ -35,7 +35,7 @@ namespace BrinoRio
         {
             // 1. Coleta dados do cliente e status dos serviços
             int clients = 0;
-            bool isOk = true;
+            bool isFirewallOk = true;
             List<string> unlockedItems = new List<string>();
             List<string> connectedIps = new List<string>();
             ConnectedDeviceInfo deviceInfo = null;
@@ -46,26 +46,26 @@ namespace BrinoRio
                 var diagService = appCurrent.ServiceProvider.GetService<SystemDiagnostics>();
                 if (diagService != null)
                 {
-                    isOk = diagService.FirewallOk;
+                    isFirewallOk = diagService.FirewallOk;
                 }
             }
 
             Dictionary<string, string> productPrices = new Dictionary<string, string>();
-            bool isAndroidClientConnected = false;
-            int mCount = 0, bCount = 0;
+            bool isBrowserClientConnected = false;
+            int mobileCount = 0, browserCount = 0;
             try
             {
                 var rws = ((App)Application.Current).ServiceProvider.GetService<RawWebSocketManager>();
                 if (rws != null)
                 {
-                    mCount = rws.ConnectedMobileClients;
-                    bCount = rws.ConnectedBrowserClients;
-                    clients = mCount;
+                    mobileCount = rws.ConnectedMobileClients;
+                    browserCount = rws.ConnectedBrowserClients;
+                    clients = mobileCount;
                     connectedIps = rws.GetConnectedIps();
                     unlockedItems = rws.GetAllUnlockedItems();
                     deviceInfo = rws.GetConnectedMobileDeviceInfo();
                     productPrices = rws.GetProductPrices() ?? new Dictionary<string, string>();
-                    isAndroidClientConnected = rws.HasActiveBrowserClient() || bCount > 0;
+                    isBrowserClientConnected = rws.HasActiveBrowserClient() || browserCount > 0;
                 }
             }
             catch { }
@@ -149,7 +149,7 @@ namespace BrinoRio
                 if (diagService != null)
                 {
                     bool isPresentMonInstalled = File.Exists(Path.Combine(AppContext.BaseDirectory, "PresentMon.exe"));
-                    diagService.SetExternalDiagnostics(isOk, clients > 0, isPresentMonInstalled);
+                    diagService.SetExternalDiagnostics(isFirewallOk, clients > 0, isPresentMonInstalled);
                 }
             }
             catch { }
@@ -245,17 +245,17 @@ namespace BrinoRio
                         autoStartEnabled = IsAutoStartEnabled(),
                         enableInactivityReminder = config.EnableInactivityReminder,
                         isAdmin = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator),
-                        isFirewallOk = isOk,
+                        isFirewallOk = isFirewallOk,
                         isIntelCpu = _cachedIsIntelCpu,
                         isPawnIoInstalled = _cachedPawnIoInstalled,
                         isRebootRequired = _cachedRebootRequired,
                         isUsbDetected = _cachedUsbDetected,
                         connectedClients = clients,
-                        mobileCount = mCount,
-                        browserCount = bCount,
+                        mobileCount = mobileCount,
+                        browserCount = browserCount,
                         connectedIps = connectedIps,
                         connectedDevice = deviceInfo,
-                        isConnectedAndroid = isAndroidClientConnected,
+                        isConnectedAndroid = isBrowserClientConnected,
                         unlockedItems = unlockedItems,
                         activeFreeSku = LicenseManager.Instance?.WeeklyFreeSku ?? "",
                         productPrices = productPrices,
