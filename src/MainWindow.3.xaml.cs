@@ -208,7 +208,6 @@ namespace BrinoRio
             int monitorState = 0;
             float cpuTemp = 0;
             int fps = 0;
-            bool isInGame = false;
             string gameName = string.Empty;
             string rawGameName = string.Empty;
             int gamePlayTime = 0;
@@ -347,7 +346,6 @@ namespace BrinoRio
                 {
                     try
                     {
-                        bool offlineUpdate = false;
                         // Firewall, Executable and Phone checks
                         bool isFirewallOk = false;
                         try
