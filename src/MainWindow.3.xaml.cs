@@ -654,11 +654,11 @@ namespace BrinoRio
                                                 var screensList = WallpaperManager.GetScreensList();
                                                 if (newTm >= 0 && newTm < screensList.Count && !screensList[newTm].IsSensorSupported)
                                                 {
-                                                    string hwg = BrinoRio.Native.SystemSlotScanner.GetDominantGpuVendor();
-                                                    if (hwg == "NVIDIA" && !libData.IsNvidiaRuntimeFunctional) newTm = -101;
-                                                    else if (hwg == "AMD" && !libData.IsAmdRuntimeFunctional) newTm = -101;
-                                                    else if (hwg == "Intel" && !libData.IsIntelRuntimeFunctional) newTm = -101;
-                                                    else if (hwg == "Desconhecida" && !libData.HasAnyFunctionalRuntime) newTm = -101;
+                                                    string gpuVendor = BrinoRio.Native.SystemSlotScanner.GetDominantGpuVendor();
+                                                    if (gpuVendor == "NVIDIA" && !libData.IsNvidiaRuntimeFunctional) newTm = -101;
+                                                    else if (gpuVendor == "AMD" && !libData.IsAmdRuntimeFunctional) newTm = -101;
+                                                    else if (gpuVendor == "Intel" && !libData.IsIntelRuntimeFunctional) newTm = -101;
+                                                    else if (gpuVendor == "Desconhecida" && !libData.HasAnyFunctionalRuntime) newTm = -101;
                                                 }
                                             }
                                         }
@@ -668,23 +668,23 @@ namespace BrinoRio
 
                                     if (hasSensorOverrides)
                                     {
-                                        string ss = doc.RootElement.TryGetProperty("sensorScale", out var ssEl) ? ssEl.ToString() : oldSensorScale;
+                                        string sensorScale = doc.RootElement.TryGetProperty("sensorScale", out var ssEl) ? ssEl.ToString() : oldSensorScale;
                                         string pos = doc.RootElement.TryGetProperty("position", out var posEl) ? posEl.GetString() : oldPosition;
                                         string themeName = doc.RootElement.TryGetProperty("themeName", out var tEl) ? tEl.GetString() : oldTheme;
                                         string resName = doc.RootElement.TryGetProperty("res", out var rEl) ? rEl.GetString() : oldRes;
 
                                         WallpaperManager.Instance.UpdateCustomOverlayAndApply(
-                                            metricsList.ToArray(), ss, pos, themeName, resName);
+                                            metricsList.ToArray(), sensorScale, pos, themeName, resName);
                                     }
                                     else
                                     {
-                                        bool isEn = doc.RootElement.TryGetProperty("showFps", out var f1) ? f1.GetBoolean() : WallpaperManager.Instance.CustomShowFps;
-                                        bool isTop = doc.RootElement.TryGetProperty("locationTop", out var f2) ? f2.GetBoolean() : WallpaperManager.Instance.CustomOverlayPosition == "top-left";
-                                        bool isLeft = doc.RootElement.TryGetProperty("locationLeft", out var f3) ? f3.GetBoolean() : (WallpaperManager.Instance.CustomY > 200);
-                                        string glow = doc.RootElement.TryGetProperty("glowColor", out var f4) ? f4.GetString() : WallpaperManager.Instance.CustomColor;
-                                        string bg = doc.RootElement.TryGetProperty("bgStyle", out var f5) ? f5.GetString() : WallpaperManager.Instance.CustomBgStyle;
+                                        bool showFps = doc.RootElement.TryGetProperty("showFps", out var showFpsEl) ? showFpsEl.GetBoolean() : WallpaperManager.Instance.CustomShowFps;
+                                        bool isTop = doc.RootElement.TryGetProperty("locationTop", out var locationTopEl) ? locationTopEl.GetBoolean() : WallpaperManager.Instance.CustomOverlayPosition == "top-left";
+                                        bool isLeft = doc.RootElement.TryGetProperty("locationLeft", out var locationLeftEl) ? locationLeftEl.GetBoolean() : (WallpaperManager.Instance.CustomY > 200);
+                                        string glow = doc.RootElement.TryGetProperty("glowColor", out var glowColorEl) ? glowColorEl.GetString() : WallpaperManager.Instance.CustomColor;
+                                        string bg = doc.RootElement.TryGetProperty("bgStyle", out var bgStyleEl) ? bgStyleEl.GetString() : WallpaperManager.Instance.CustomBgStyle;
                                         WallpaperManager.Instance.UpdateCustomOverlayAndApply(
-                                            isEn, isLeft, metricsList.ToArray(), isTop, glow, bg);
+                                            showFps, isLeft, metricsList.ToArray(), isTop, glow, bg);
                                     }
 
                                     var isPreviewing = doc.RootElement.TryGetProperty("isPreviewing", out var prevEl) && prevEl.GetBoolean();
@@ -815,11 +815,11 @@ namespace BrinoRio
                                             var screensList = WallpaperManager.GetScreensList();
                                             if (newTm >= 0 && newTm < screensList.Count && !screensList[newTm].IsSensorSupported)
                                             {
-                                                string hwg = BrinoRio.Native.SystemSlotScanner.GetDominantGpuVendor();
-                                                if (hwg == "NVIDIA" && !libData.IsNvidiaRuntimeFunctional) newTm = -101;
-                                                else if (hwg == "AMD" && !libData.IsAmdRuntimeFunctional) newTm = -101;
-                                                else if (hwg == "Intel" && !libData.IsIntelRuntimeFunctional) newTm = -101;
-                                                else if (hwg == "Desconhecida" && !libData.HasAnyFunctionalRuntime) newTm = -101;
+                                                string gpuVendor = BrinoRio.Native.SystemSlotScanner.GetDominantGpuVendor();
+                                                if (gpuVendor == "NVIDIA" && !libData.IsNvidiaRuntimeFunctional) newTm = -101;
+                                                else if (gpuVendor == "AMD" && !libData.IsAmdRuntimeFunctional) newTm = -101;
+                                                else if (gpuVendor == "Intel" && !libData.IsIntelRuntimeFunctional) newTm = -101;
+                                                else if (gpuVendor == "Desconhecida" && !libData.HasAnyFunctionalRuntime) newTm = -101;
                                             }
                                         }
                                     }
@@ -829,23 +829,23 @@ namespace BrinoRio
 
                                 if (hasSensorOverrides)
                                 {
-                                    string ss = doc.RootElement.TryGetProperty("sensorScale", out var ssEl) ? ssEl.ToString() : oldSensorScale;
+                                    string sensorScale = doc.RootElement.TryGetProperty("sensorScale", out var ssEl) ? ssEl.ToString() : oldSensorScale;
                                     string pos = doc.RootElement.TryGetProperty("position", out var posEl) ? posEl.GetString() : oldPosition;
                                     string themeName = doc.RootElement.TryGetProperty("themeName", out var tEl) ? tEl.GetString() : oldTheme;
                                     string resName = doc.RootElement.TryGetProperty("res", out var rEl) ? rEl.GetString() : oldRes;
 
                                     WallpaperManager.Instance.UpdateCustomOverlayAndApply(
-                                        metricsList.ToArray(), ss, pos, themeName, resName);
+                                        metricsList.ToArray(), sensorScale, pos, themeName, resName);
                                 }
                                 else
                                 {
-                                    bool isEn = doc.RootElement.TryGetProperty("showFps", out var f1) ? f1.GetBoolean() : WallpaperManager.Instance.CustomShowFps;
-                                    bool isTop = doc.RootElement.TryGetProperty("locationTop", out var f2) ? f2.GetBoolean() : WallpaperManager.Instance.CustomOverlayPosition == "top-left";
-                                    bool isLeft = doc.RootElement.TryGetProperty("locationLeft", out var f3) ? f3.GetBoolean() : (WallpaperManager.Instance.CustomY > 200);
-                                    string glow = doc.RootElement.TryGetProperty("glowColor", out var f4) ? f4.GetString() : WallpaperManager.Instance.CustomColor;
-                                    string bg = doc.RootElement.TryGetProperty("bgStyle", out var f5) ? f5.GetString() : WallpaperManager.Instance.CustomBgStyle;
+                                    bool showFps = doc.RootElement.TryGetProperty("showFps", out var showFpsEl) ? showFpsEl.GetBoolean() : WallpaperManager.Instance.CustomShowFps;
+                                    bool isTop = doc.RootElement.TryGetProperty("locationTop", out var locationTopEl) ? locationTopEl.GetBoolean() : WallpaperManager.Instance.CustomOverlayPosition == "top-left";
+                                    bool isLeft = doc.RootElement.TryGetProperty("locationLeft", out var locationLeftEl) ? locationLeftEl.GetBoolean() : (WallpaperManager.Instance.CustomY > 200);
+                                    string glow = doc.RootElement.TryGetProperty("glowColor", out var glowColorEl) ? glowColorEl.GetString() : WallpaperManager.Instance.CustomColor;
+                                    string bg = doc.RootElement.TryGetProperty("bgStyle", out var bgStyleEl) ? bgStyleEl.GetString() : WallpaperManager.Instance.CustomBgStyle;
                                     WallpaperManager.Instance.UpdateCustomOverlayAndApply(
-                                        isEn, isLeft, metricsList.ToArray(), isTop, glow, bg);
+                                        showFps, isLeft, metricsList.ToArray(), isTop, glow, bg);
                                 }
 
                                 var isPreviewing = doc.RootElement.TryGetProperty("isPreviewing", out var prevEl) && prevEl.GetBoolean();
