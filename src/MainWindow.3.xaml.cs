@@ -1064,8 +1064,8 @@ namespace BrinoRio
                             var list = new List<JsonElement>();
                             try
                             {
-                                var doc2 = JsonDocument.Parse(config.CustomThemesListJson ?? "[]");
-                                list.AddRange(doc2.RootElement.EnumerateArray());
+                                var docList = JsonDocument.Parse(config.CustomThemesListJson ?? "[]");
+                                list.AddRange(docList.RootElement.EnumerateArray());
                             }
                             catch { }
 
@@ -1140,8 +1140,8 @@ namespace BrinoRio
                             var list = new List<JsonElement>();
                             try
                             {
-                                var doc2 = JsonDocument.Parse(config.CustomThemesListJson ?? "[]");
-                                list.AddRange(doc2.RootElement.EnumerateArray());
+                                var docList = JsonDocument.Parse(config.CustomThemesListJson ?? "[]");
+                                list.AddRange(docList.RootElement.EnumerateArray());
                             }
                             catch { }
 
