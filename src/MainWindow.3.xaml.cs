@@ -870,7 +870,7 @@ namespace BrinoRio
                                 }
                             }
 
-                            isWindowsVisualAnimationPreviewDetection(doc, WallpaperManager.Instance.ActiveTheme);
+                            IsAnimationPreviewRequested(doc, WallpaperManager.Instance.ActiveTheme);
 
                             // 2. Save the confirmation to WallpaperEngineSettings in config file
                             config.WallpaperEngineSettings.IsEnabled = doc.RootElement.TryGetProperty("isEnabled", out var enEl) && enEl.GetBoolean();
@@ -1946,7 +1946,7 @@ oLink.Save
         /// The same test previewWallpaper and confirmWallpaper make inline: an explicit isPreviewing
         /// flag, or a themeName other than the live one, asks for the animation preview.
         /// </summary>
-        private static bool isWindowsVisualAnimationPreviewDetection(JsonDocument doc, string activeTheme)
+        private static bool IsAnimationPreviewRequested(JsonDocument doc, string activeTheme)
         {
             bool isPreviewing = doc.RootElement.TryGetProperty("isPreviewing", out var prevEl) && prevEl.GetBoolean();
             return isPreviewing || (doc.RootElement.TryGetProperty("themeName", out var tEl) && tEl.GetString() != activeTheme);
