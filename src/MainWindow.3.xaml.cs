@@ -1238,7 +1238,7 @@ namespace BrinoRio
                     case "generateDiagnosticLog":
                     {
                         string target = doc.RootElement.TryGetProperty("targetFolder", out var folderEl) ? (folderEl.GetString() ?? "") : "";
-                        bool isNote5 = doc.RootElement.TryGetProperty("isNote5MeProtocol", out var ensEl) && ensEl.ValueKind == JsonValueKind.True;
+                        bool isNote5 = doc.RootElement.TryGetProperty("isNote5MeProtocol", out var note5El) && note5El.ValueKind == JsonValueKind.True;
                         if (string.IsNullOrEmpty(target))
                         {
                             Process.Start(new ProcessStartInfo
