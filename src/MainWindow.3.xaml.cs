@@ -40,7 +40,7 @@ namespace BrinoRio
             List<string> connectedIps = new List<string>();
             ConnectedDeviceInfo deviceInfo = null;
 
-            // 1. Obtém o diagnóstico de firewall do serviço de injeção
+            // Obtém o diagnóstico de firewall do serviço de injeção
             if (App.Current is App appCurrent && appCurrent.ServiceProvider != null)
             {
                 var diagService = appCurrent.ServiceProvider.GetService<SystemDiagnostics>();
