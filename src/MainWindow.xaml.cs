@@ -29,7 +29,7 @@ using BrinoRio.Services;
 namespace BrinoRio
 {
     // =========================================================================
-    // B) MAIN WINDOW (Host WPF com WebView2)
+    // MAIN WINDOW (Host WPF com WebView2)
     // =========================================================================
 
     public partial class MainWindow : Window
@@ -737,7 +737,7 @@ namespace BrinoRio
 
                 var state = startupTask.State;
 
-                // C1: Exigir Administrador para autostart — sem elevação o agendamento falha.
+                // Exigir Administrador para autostart — sem elevação o agendamento falha.
                 bool isAdmin = new System.Security.Principal.WindowsPrincipal(
                     System.Security.Principal.WindowsIdentity.GetCurrent())
                     .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
