@@ -121,9 +121,9 @@ namespace BrinoRio
             var code = langCode;
             if (string.IsNullOrWhiteSpace(code))
                 code = Instance?.config?.Language ?? DetectSystemLanguage();
-            var l = code.ToLowerInvariant();
+            var lowerCode = code.ToLowerInvariant();
             string template;
-            switch (l)
+            switch (lowerCode)
             {
                 case "en":
                     template = Environment.UserName + "'s PC";
@@ -482,8 +482,7 @@ namespace BrinoRio
                 var imageUriNode = background["imageUri"];
                 if (imageUriNode == null) return rawThemeJson;
 
-                string? imageUriVal = imageUriNode.GetValue<string>();
-                string imageUri = imageUriVal ?? "";
+                string imageUri = imageUriNode.GetValue<string>() ?? "";
                 if (!imageUri.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase))
                     return rawThemeJson;
 
@@ -602,13 +601,12 @@ namespace BrinoRio
             // 1. Registro do Usuario Atual (Garante adocao imediata no Windows para ON/OFF)
             try
             {
-                string? stableExePath = BrinoRio.Core.Bootstrap.ElevationBootstrapper.GetStableExePath();
-                if (stableExePath == null)
+                string? exePath = BrinoRio.Core.Bootstrap.ElevationBootstrapper.GetStableExePath();
+                if (exePath == null)
                 {
-                    stableExePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+                    exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
                 }
 
-                string exePath = stableExePath;
                 // When running under the dotnet host, the process path is dotnet.exe, and a Run
                 // entry pointing at it would not start this app. The path falls back to the
                 // executable in the base directory.
@@ -691,11 +689,11 @@ namespace BrinoRio
                                     System.Windows.MessageBoxButton.OK,
                                     System.Windows.MessageBoxImage.Information);
 
-                                var smile = new System.Diagnostics.ProcessStartInfo("ms-settings:startupapps")
+                                var startupAppsSettings = new System.Diagnostics.ProcessStartInfo("ms-settings:startupapps")
                                 {
                                     UseShellExecute = true
                                 };
-                                System.Diagnostics.Process.Start(smile);
+                                System.Diagnostics.Process.Start(startupAppsSettings);
                             }
                             else
                             {
@@ -742,25 +740,25 @@ namespace BrinoRio
                     System.Security.Principal.WindowsIdentity.GetCurrent())
                     .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
 
-                bool draftEnable = config.AutoStart;
+                bool wantAutoStart = config.AutoStart;
                 // Without elevation, AutoStart is treated as off. If Windows still reports the
                 // task as enabled, the config is switched off below.
-                if (!isAdmin && draftEnable)
+                if (!isAdmin && wantAutoStart)
                 {
-                    draftEnable = false;
+                    wantAutoStart = false;
                 }
 
                 if (state == StartupTaskState.Enabled)
                 {
                     // Windows registrou e o usuario aprovou. Garantimos que o estado
                     // no JSON espelhe o sistema operacional.
-                    if (!draftEnable && config.AutoStart)
+                    if (!wantAutoStart && config.AutoStart)
                     {
                         config.AutoStart = false;
                         SaveConfig();
                     }
                 }
-                else if (state == StartupTaskState.Disabled && draftEnable && _pendingAutoStartSync)
+                else if (state == StartupTaskState.Disabled && wantAutoStart && _pendingAutoStartSync)
                 {
                     // Sincronizacao pendente: limpa a flag e tenta habilitar novamente agora.
                     _pendingAutoStartSync = false;
