@@ -413,7 +413,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            bool startedViaProtocol = false;
+            bool startedViaStartupTask = false;
             try
             {
                 var actEventArgs = Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
@@ -421,11 +421,11 @@ public partial class MainWindow : Window
                 // leaves it false.
                 if (actEventArgs != null && actEventArgs.Kind == ActivationKind.StartupTask)
                 {
-                    startedViaProtocol = true;
+                    startedViaStartupTask = true;
                 }
             }
             catch { }
-            if ((config?.StartMinimized ?? false) || startedViaProtocol)
+            if ((config?.StartMinimized ?? false) || startedViaStartupTask)
             {
                 if (!BrinoRio.Core.Bootstrap.ElevationBootstrapper.ShowWindowRequested)
                 {
@@ -653,10 +653,10 @@ public partial class MainWindow : Window
                 try
                 {
                     // Inicializa o gerenciador da Microsoft Store com o handle da janela
-                    var hwndSource = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                    var windowHandle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
                     // Not awaited: Store setup runs alongside navigation. The handle is
                     // valid here because the constructor already called EnsureHandle.
-                    BrinoRio.Services.MicrosoftStoreManager.Instance.InitializeAsync(hwndSource);
+                    BrinoRio.Services.MicrosoftStoreManager.Instance.InitializeAsync(windowHandle);
                 }
                 catch { }
 
@@ -711,7 +711,7 @@ public partial class MainWindow : Window
 
                         try
                         {
-                            ((System.Windows.Interop.HwndHost)this.webView).Dispose();
+                            this.webView.Dispose();
                         }
                         catch { }
 
