@@ -52,7 +52,7 @@ namespace BrinoRio
     {
         private async void WebView_WebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs args)
         {
-            string message = null!;
+            string message;
             try { message = args.TryGetWebMessageAsString(); } catch { return; }
             if (string.IsNullOrEmpty(message)) return;
 
@@ -762,10 +762,10 @@ namespace BrinoRio
                     break;
                 case "SetWallpaperSensorConfig":
                     string[] wParts = message.Split('|');
-                    string srcLayerType = wParts.Length > 1 ? wParts[1].Trim() : "primary";
-                    string waterTemp = wParts.Length > 2 ? wParts[2].Trim() : "100";
-                    string gaugePos = wParts.Length > 3 ? wParts[3].Trim() : "center";
-                    WallpaperManager.Instance.SetWallpaperSensorConfig(srcLayerType, waterTemp, gaugePos);
+                    string targetMonitor = wParts.Length > 1 ? wParts[1].Trim() : "primary";
+                    string sensorScale = wParts.Length > 2 ? wParts[2].Trim() : "100";
+                    string sensorPosition = wParts.Length > 3 ? wParts[3].Trim() : "center";
+                    WallpaperManager.Instance.SetWallpaperSensorConfig(targetMonitor, sensorScale, sensorPosition);
                     this.SendStateToWeb();
                     break;
                 case "PreviewWallpaperTheme":
@@ -779,19 +779,19 @@ namespace BrinoRio
                     break;
                 case "SetCustomWallpaperConfig":
                     string[] cParts = message.Split('|');
-                    string overlayWeb = cParts.Length > 1 ? cParts[1].Trim() : "bar";
-                    string overlayPos = cParts.Length > 2 ? cParts[2].Trim() : "bottom";
-                    string primary = cParts.Length > 3 ? cParts[3].Trim() : "#00e5ff";
-                    string bgTheme = cParts.Length > 4 ? cParts[4].Trim() : "dark";
-                    bool? useBlur = null;
-                    if (cParts.Length > 5 && bool.TryParse(cParts[5].Trim(), out bool ub)) useBlur = ub;
-                    double? opacity = null;
-                    if (cParts.Length > 6 && double.TryParse(cParts[6].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double op)) opacity = op;
-                    double? scale = null;
-                    if (cParts.Length > 7 && double.TryParse(cParts[7].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double sc)) scale = sc;
-                    string sectionsVal = cParts.Length > 8 ? cParts[8].Trim() : "Outline";
-                    string pinnedNamesVal = cParts.Length > 9 ? cParts[9].Trim() : "";
-                    WallpaperManager.Instance.SetCustomWallpaperConfig(overlayWeb, overlayPos, primary, bgTheme, useBlur, opacity, scale, sectionsVal, pinnedNamesVal);
+                    string overlayStyle = cParts.Length > 1 ? cParts[1].Trim() : "bar";
+                    string overlayPosition = cParts.Length > 2 ? cParts[2].Trim() : "bottom";
+                    string color = cParts.Length > 3 ? cParts[3].Trim() : "#00e5ff";
+                    string bgStyle = cParts.Length > 4 ? cParts[4].Trim() : "dark";
+                    bool? showFps = null;
+                    if (cParts.Length > 5 && bool.TryParse(cParts[5].Trim(), out bool parsedShowFps)) showFps = parsedShowFps;
+                    double? customX = null;
+                    if (cParts.Length > 6 && double.TryParse(cParts[6].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double parsedX)) customX = parsedX;
+                    double? customY = null;
+                    if (cParts.Length > 7 && double.TryParse(cParts[7].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double parsedY)) customY = parsedY;
+                    string shadowStyle = cParts.Length > 8 ? cParts[8].Trim() : "Outline";
+                    string metricsJson = cParts.Length > 9 ? cParts[9].Trim() : "";
+                    WallpaperManager.Instance.SetCustomWallpaperConfig(overlayStyle, overlayPosition, color, bgStyle, showFps, customX, customY, shadowStyle, metricsJson);
                     this.SendStateToWeb();
                     break;
                 case "SetWallpaperCustomCoordinates":
