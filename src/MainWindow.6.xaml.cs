@@ -20,8 +20,7 @@ namespace BrinoRio
             {
                 try
                 {
-                    bool pawnIo = BrinoRio.Core.Bootstrap.PawnIoInstaller.IsPawnIoInstalled();
-                    _cachedPawnIoInstalled = pawnIo;
+                    _cachedPawnIoInstalled = BrinoRio.Core.Bootstrap.PawnIoInstaller.IsPawnIoInstalled();
 
                     // cpuTemp stays 0 when the app, service provider or GuiStateService is
                     // missing, so the reboot check below treats the driver as not yet working.
@@ -89,10 +88,10 @@ namespace BrinoRio
              {
                  using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
                  {
-                     var t = ts.GetTask("BrinoRio_AutoStart_Admin");
+                     var adminTask = ts.GetTask("BrinoRio_AutoStart_Admin");
                      // Only a task that exists and is enabled counts. A disabled admin task leaves
                      // isAdminTaskActive false.
-                     if (t != null && t.Enabled) isAdminTaskActive = true;
+                     if (adminTask != null && adminTask.Enabled) isAdminTaskActive = true;
                  }
              }
              catch { /* Task Scheduler may be unavailable in restricted environments; defaults to not-active */ }
