@@ -723,7 +723,7 @@ namespace BrinoRio
                     GC.Collect();
                     break;
                 case "ToggleStartMinimized":
-                    this.ToggleMinimized();
+                    this.ToggleStartMinimized();
                     SendStateToWeb();
                     break;
                 case "ToggleAutostart":

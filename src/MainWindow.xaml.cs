@@ -565,7 +565,7 @@ namespace BrinoRio
         }
 
 
-        void ToggleMinimized()
+        void ToggleStartMinimized()
         {
             config.StartMinimized = !config.StartMinimized;
             SaveConfig();
