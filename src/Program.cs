@@ -22,7 +22,7 @@ public class Program
     public static void Main(string[] args)
     {
         // ==========================================
-        // [FASE 1] Inicializar handler ANTES de instanciar WPF Application
+        // Inicializar handler ANTES de instanciar WPF Application
         try { CrashReporter.Initialize(); } catch { }
         // ==========================================
 
@@ -126,15 +126,15 @@ public class Program
                     try
                     {
                         var argsList = new System.Collections.Generic.List<string>(args ?? Array.Empty<string>());
-                        bool isMinimizedArg = argsList.Contains("--minimized") || argsList.Contains("-minimized");
+                        bool isSilentLaunch = argsList.Contains("--minimized") || argsList.Contains("-minimized");
                         
                         // 1. Verificar via Windows StartupTask Activation
                         try
                         {
-                            var appInstanceAct = Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
-                            if (appInstanceAct?.Kind == Windows.ApplicationModel.Activation.ActivationKind.StartupTask)
+                            var activatedArgs = Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
+                            if (activatedArgs?.Kind == Windows.ApplicationModel.Activation.ActivationKind.StartupTask)
                             {
-                                isMinimizedArg = true;
+                                isSilentLaunch = true;
                                 SafeLog(logPath, "Detected ActivationKind.StartupTask from Windows AppModel.");
                             }
                         }
@@ -143,7 +143,7 @@ public class Program
                         // 2. Verificar boot window de 2 minutos (janela de segurança de boot)
                         if (System.Environment.TickCount64 < 120000)
                         {
-                            isMinimizedArg = true;
+                            isSilentLaunch = true;
                             SafeLog(logPath, $"Detected system boot window (TickCount64: {System.Environment.TickCount64}ms).");
                         }
 
@@ -159,7 +159,7 @@ public class Program
                                 using var jsonDoc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(configPath));
                                 if (jsonDoc.RootElement.TryGetProperty("StartMinimized", out var sm) && sm.ValueKind == System.Text.Json.JsonValueKind.True)
                                 {
-                                    isMinimizedArg = true;
+                                    isSilentLaunch = true;
                                     SafeLog(logPath, $"StartMinimized is true in config.json during recent boot window.");
                                 }
                             }
@@ -168,7 +168,7 @@ public class Program
 
                         // A launch handed over by the admin task carries --minimized; its show
                         // request still wakes the window.
-                        if (!isMinimizedArg || BrinoRio.Core.Bootstrap.ElevationBootstrapper.ShowWindowRequested)
+                        if (!isSilentLaunch || BrinoRio.Core.Bootstrap.ElevationBootstrapper.ShowWindowRequested)
                         {
                             SafeLog(logPath, $"Signaling existing instance to show window.");
                             // AutoReset means a single Set releases one waiter and the event
