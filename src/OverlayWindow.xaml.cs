@@ -108,8 +108,8 @@ namespace BrinoRio
                 {
                     // No size, move or activate means only the z-order changes. The window keeps
                     // its position and the game keeps keyboard focus.
-                    const uint SWP_NOFLAGS = SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW;
-                    SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOFLAGS);
+                    const uint SWP_ZORDER_ONLY = SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW;
+                    SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_ZORDER_ONLY);
                 }
             }
             catch { }
