@@ -132,8 +132,8 @@ public partial class WallpaperWindow : Window
 
         // An empty CustomMetricsJson becomes "{}" so the last argument is still a
         // valid object literal.
-        string cmJson = string.IsNullOrWhiteSpace(BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson) ? "{}" : BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson;
-        string customScript = $"if (typeof window.applyCustomWallpaperConfig === 'function') window.applyCustomWallpaperConfig('{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayStyle}', '{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayPosition}', '{BrinoRio.Services.WallpaperManager.Instance.CustomColor}', '{BrinoRio.Services.WallpaperManager.Instance.CustomBgStyle}', {(BrinoRio.Services.WallpaperManager.Instance.CustomShowFps ? "true" : "false")}, {BrinoRio.Services.WallpaperManager.Instance.CustomX.ToString(CultureInfo.InvariantCulture)}, {BrinoRio.Services.WallpaperManager.Instance.CustomY.ToString(CultureInfo.InvariantCulture)}, '{BrinoRio.Services.WallpaperManager.Instance.CustomShadowStyle}', {cmJson});";
+        string customMetricsJson = string.IsNullOrWhiteSpace(BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson) ? "{}" : BrinoRio.Services.WallpaperManager.Instance.CustomMetricsJson;
+        string customScript = $"if (typeof window.applyCustomWallpaperConfig === 'function') window.applyCustomWallpaperConfig('{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayStyle}', '{BrinoRio.Services.WallpaperManager.Instance.CustomOverlayPosition}', '{BrinoRio.Services.WallpaperManager.Instance.CustomColor}', '{BrinoRio.Services.WallpaperManager.Instance.CustomBgStyle}', {(BrinoRio.Services.WallpaperManager.Instance.CustomShowFps ? "true" : "false")}, {BrinoRio.Services.WallpaperManager.Instance.CustomX.ToString(CultureInfo.InvariantCulture)}, {BrinoRio.Services.WallpaperManager.Instance.CustomY.ToString(CultureInfo.InvariantCulture)}, '{BrinoRio.Services.WallpaperManager.Instance.CustomShadowStyle}', {customMetricsJson});";
         ExecuteScript(customScript);
         SetPaused(BrinoRio.Services.WallpaperManager.Instance.IsAnimationPaused);
     }
