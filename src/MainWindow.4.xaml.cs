@@ -613,14 +613,14 @@ namespace BrinoRio
                         // notifications are on, and at least 10 when the webhook is on. For
                         // example, a stored 5 with both on reports 15, and a stored 0 with only
                         // the webhook on reports 10.
-                        int tv = LauncherManager.TelemetryInterval;
+                        int telemetryInterval = LauncherManager.TelemetryInterval;
                         if (LauncherManager.TelemetryNotify)
                         {
-                            tv = Math.Max(tv, 15);
+                            telemetryInterval = Math.Max(telemetryInterval, 15);
                         }
                         if (LauncherManager.UseWebhook)
                         {
-                            tv = Math.Max(tv, 10);
+                            telemetryInterval = Math.Max(telemetryInterval, 10);
                         }
 
                         var response = new
@@ -646,7 +646,7 @@ namespace BrinoRio
                                 selectedMonitorId = LauncherManager.SelectedMonitorId,
                                 customAppNames = LauncherManager.CustomAppNames,
                                 customConfirmFix = LauncherManager.CustomResolutionAutoConfirm,
-                                customTelemetryInterval = tv,
+                                customTelemetryInterval = telemetryInterval,
                                 useAppTelemetry = LauncherManager.UseAppTelemetry,
                                 appDiscordAccount = LauncherManager.AppDiscordAccount,
                                 useWebhook = LauncherManager.UseWebhook,
@@ -702,9 +702,9 @@ namespace BrinoRio
                         
                         // TelemetryNotify and UseWebhook were both just cleared, so neither floor
                         // applies and the reported interval is 0.
-                        int tv = 0;
-                        if (LauncherManager.TelemetryNotify) tv = Math.Max(tv, 15);
-                        if (LauncherManager.UseWebhook) tv = Math.Max(tv, 10);
+                        int telemetryInterval = 0;
+                        if (LauncherManager.TelemetryNotify) telemetryInterval = Math.Max(telemetryInterval, 15);
+                        if (LauncherManager.UseWebhook) telemetryInterval = Math.Max(telemetryInterval, 10);
                         
                         var response = new
                         {
@@ -720,7 +720,7 @@ namespace BrinoRio
                                 selectedMonitorId = "1",
                                 customAppNames = "discord",
                                 customConfirmFix = false,
-                                customTelemetryInterval = tv,
+                                customTelemetryInterval = telemetryInterval,
                                 useAppTelemetry = true,
                                 appDiscordAccount = "",
                                 useWebhook = false,
