@@ -255,7 +255,7 @@ public class TelemetryScheduler : BackgroundService
                                     var sensorProvider = BrinoRio.Core.Providers.HardwareSensorProvider.Instance;
                                     if (sensorProvider != null && sensorProvider.CpuTemp > 0)
                                     {
-                                        cTemp = (float)sensorProvider.CpuTemp;
+                                        cTemp = sensorProvider.CpuTemp;
                                         break;
                                     }
                                 }
