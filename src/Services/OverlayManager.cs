@@ -128,24 +128,24 @@ namespace BrinoRio.Services
                                 reg.InvokeMethod("SetStringValue", setInParams, null);
                             }
 
-                            var inParams2 = reg.GetMethodParameters("CreateKey");
-                            inParams2["hDefKey"] = (uint)0x80000001;
-                            inParams2["sSubKeyName"] = @"System\GameConfigStore";
-                            reg.InvokeMethod("CreateKey", inParams2, null);
+                            var gameConfigKeyParams = reg.GetMethodParameters("CreateKey");
+                            gameConfigKeyParams["hDefKey"] = (uint)0x80000001;
+                            gameConfigKeyParams["sSubKeyName"] = @"System\GameConfigStore";
+                            reg.InvokeMethod("CreateKey", gameConfigKeyParams, null);
 
-                            var dwordParams1 = reg.GetMethodParameters("SetDWORDValue");
-                            dwordParams1["hDefKey"] = (uint)0x80000001;
-                            dwordParams1["sSubKeyName"] = @"System\GameConfigStore";
-                            dwordParams1["sValueName"] = "GameDVR_FSEBehaviorMode";
-                            dwordParams1["uValue"] = (uint)0;
-                            reg.InvokeMethod("SetDWORDValue", dwordParams1, null);
+                            var fseBehaviorModeParams = reg.GetMethodParameters("SetDWORDValue");
+                            fseBehaviorModeParams["hDefKey"] = (uint)0x80000001;
+                            fseBehaviorModeParams["sSubKeyName"] = @"System\GameConfigStore";
+                            fseBehaviorModeParams["sValueName"] = "GameDVR_FSEBehaviorMode";
+                            fseBehaviorModeParams["uValue"] = (uint)0;
+                            reg.InvokeMethod("SetDWORDValue", fseBehaviorModeParams, null);
 
-                            var dwordParams2 = reg.GetMethodParameters("SetDWORDValue");
-                            dwordParams2["hDefKey"] = (uint)0x80000001;
-                            dwordParams2["sSubKeyName"] = @"System\GameConfigStore";
-                            dwordParams2["sValueName"] = "GameDVR_DXGIHonorFSEWindowsCompatible";
-                            dwordParams2["uValue"] = (uint)1;
-                            reg.InvokeMethod("SetDWORDValue", dwordParams2, null);
+                            var honorFseWindowsCompatibleParams = reg.GetMethodParameters("SetDWORDValue");
+                            honorFseWindowsCompatibleParams["hDefKey"] = (uint)0x80000001;
+                            honorFseWindowsCompatibleParams["sSubKeyName"] = @"System\GameConfigStore";
+                            honorFseWindowsCompatibleParams["sValueName"] = "GameDVR_DXGIHonorFSEWindowsCompatible";
+                            honorFseWindowsCompatibleParams["uValue"] = (uint)1;
+                            reg.InvokeMethod("SetDWORDValue", honorFseWindowsCompatibleParams, null);
                         }
                     }
                     catch { }
