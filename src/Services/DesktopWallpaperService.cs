@@ -306,7 +306,7 @@ namespace BrinoRio.Services
                 string id = (rawThemeId ?? "").ToLowerInvariant().Trim();
                 string baseDir = System.AppDomain.CurrentDomain.BaseDirectory;
                 
-                string WallpaperFolder = System.IO.Path.Combine(baseDir, "wwwroot", "assets", "wallpapers");
+                string wallpaperFolder = System.IO.Path.Combine(baseDir, "wwwroot", "assets", "wallpapers");
                 
                 string fileName;
                 // Matching uses substrings and the first branch wins. Example: "zenith_orbit"
@@ -315,12 +315,12 @@ namespace BrinoRio.Services
                 if (id.Contains("custom"))
                 {
                     // Checar se existe imagem local customizada do usuário em AppData
-                    string localAppData = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "BrinoRio", "wallpapers");
-                    string customPng = System.IO.Path.Combine(localAppData, "user_custom_wallpaper.png");
+                    string userWallpaperDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "BrinoRio", "wallpapers");
+                    string customPng = System.IO.Path.Combine(userWallpaperDir, "user_custom_wallpaper.png");
                     if (System.IO.File.Exists(customPng))
                         return System.IO.Path.GetFullPath(customPng);
 
-                    string customJpg = System.IO.Path.Combine(localAppData, "user_custom_wallpaper.jpg");
+                    string customJpg = System.IO.Path.Combine(userWallpaperDir, "user_custom_wallpaper.jpg");
                     if (System.IO.File.Exists(customJpg))
                         return System.IO.Path.GetFullPath(customJpg);
 
@@ -348,7 +348,7 @@ namespace BrinoRio.Services
                     fileName = id + "_4k.png";
                 }
 
-                string fullPath = System.IO.Path.Combine(WallpaperFolder, fileName);
+                string fullPath = System.IO.Path.Combine(wallpaperFolder, fileName);
                 if (System.IO.File.Exists(fullPath))
                 {
                     return System.IO.Path.GetFullPath(fullPath);
@@ -365,10 +365,10 @@ namespace BrinoRio.Services
                 if (strippedId.StartsWith("game_")) strippedId = strippedId.Substring(5);
                 else if (strippedId.StartsWith("theme_")) strippedId = strippedId.Substring(6);
                 
-                foreach (string ext in new[] { "background.png", "background.jpg", "background.webp" })
+                foreach (string backgroundFile in new[] { "background.png", "background.jpg", "background.webp" })
                 {
-                    string p = System.IO.Path.Combine(themesDir, strippedId, ext);
-                    if (System.IO.File.Exists(p)) return System.IO.Path.GetFullPath(p);
+                    string backgroundPath = System.IO.Path.Combine(themesDir, strippedId, backgroundFile);
+                    if (System.IO.File.Exists(backgroundPath)) return System.IO.Path.GetFullPath(backgroundPath);
                 }
 
                 string cwd = System.IO.Directory.GetCurrentDirectory();
