@@ -24,12 +24,10 @@ namespace BrinoRio.Services
 
         public void UpdateGame(string processName)
         {
-            string detectedTag;
-
             // Null or empty names, names in the config blocklist, and the fixed list above all
             // count as the desktop.
             if (string.IsNullOrEmpty(processName) || 
-                BrinoRio.Core.Services.ConfigListManager.Instance.IsBlocklisted(processName, out detectedTag) || 
+                BrinoRio.Core.Services.ConfigListManager.Instance.IsBlocklisted(processName, out _) || 
                 _blacklist.Contains(processName))
             {
                 // Resets only on the transition, so repeated desktop updates leave the state
