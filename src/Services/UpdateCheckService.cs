@@ -64,10 +64,10 @@ namespace BrinoRio.Services
                     using var doc = JsonDocument.Parse(json);
                     if (doc.RootElement.TryGetProperty("type", out var typeProp))
                     {
-                        string? t = typeProp.GetString();
-                        if (!string.IsNullOrEmpty(t))
+                        string? installerType = typeProp.GetString();
+                        if (!string.IsNullOrEmpty(installerType))
                         {
-                            InstallerType = t.Trim();
+                            InstallerType = installerType.Trim();
                             return;
                         }
                     }
@@ -150,11 +150,11 @@ namespace BrinoRio.Services
                     }
                     if (desktopProp.TryGetProperty("downloadUrl", out var dlProp))
                     {
-                        string? u = dlProp.GetString();
+                        string? downloadUrl = dlProp.GetString();
                         // An empty or null URL keeps the current link.
-                        if (!string.IsNullOrEmpty(u))
+                        if (!string.IsNullOrEmpty(downloadUrl))
                         {
-                            DownloadUrl = u;
+                            DownloadUrl = downloadUrl;
                         }
                     }
                     if (desktopProp.TryGetProperty("releaseNotes", out var notesProp))
