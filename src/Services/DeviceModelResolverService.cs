@@ -182,16 +182,16 @@ namespace BrinoRio.Services
             // "Xiaomi 2412DPC0AG" becomes "2412DPC0AG", while "Xiaomi2412DPC0AG" is left
             // unchanged.
             if (string.IsNullOrWhiteSpace(raw)) return "";
-            string r = raw.Trim();
+            string code = raw.Trim();
             string[] prefixes = { "Xiaomi ", "xiaomi ", "samsung ", "Samsung ", "Motorola ", "motorola ", "HMD Global " };
             foreach (var pref in prefixes)
             {
-                if (r.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
+                if (code.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
                 {
-                    r = r.Substring(pref.Length).Trim();
+                    code = code.Substring(pref.Length).Trim();
                 }
             }
-            return r;
+            return code;
         }
 
         /// <summary>
