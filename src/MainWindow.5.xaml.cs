@@ -633,7 +633,7 @@ namespace BrinoRio
             if (cmd == "DeleteSessionHistory" && parts_cmd.Length > 1)
             {
                 string sessionId = parts_cmd[1].Trim();
-                BrinoRio.Services.GameHistoryService.Instance.DeleteSessionFile(sessionId);
+                BrinoRio.Services.GameHistoryService.Instance.DeleteSession(sessionId);
                 var summaryUpdated = await BrinoRio.Services.GameHistoryService.Instance.GetSummaryAsync(this.config.EnableGameHistory, 30).ConfigureAwait(true);
                 if (this.webView?.CoreWebView2 != null)
                 {

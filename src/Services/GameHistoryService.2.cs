@@ -181,7 +181,7 @@ public class GameHistoryService
                         history.Games.Add(item);
                     }
 
-                    // The file name becomes the SessionId that DeleteSessionFile matches. The date
+                    // The file name becomes the SessionId that DeleteSession matches. The date
                     // is stored as text and parsed back by PurgeExpiredHistory.
                     var sess = new GameSessionDetail
                     {
@@ -333,7 +333,7 @@ public class GameHistoryService
     /// Removes matching entries from every game in the stored history, then drops games left with
     /// no sessions.
     /// </summary>
-    public void DeleteSessionFile(string sessionId)
+    public void DeleteSession(string sessionId)
     {
         if (string.IsNullOrWhiteSpace(sessionId)) return;
         try

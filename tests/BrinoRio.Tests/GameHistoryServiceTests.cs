@@ -28,7 +28,7 @@ public class GameHistoryServiceTests
         Assert.Equal(60, game.TotalPlayTimeMinutes);
         Assert.Equal("s2", game.Sessions[0].SessionId);
 
-        history.DeleteSessionFile("s2");
+        history.DeleteSession("s2");
         Assert.Equal(1, (await history.GetSummaryAsync(true)).TotalSessionsCount);
 
         history.DeleteGameHistory("hollow knight");
