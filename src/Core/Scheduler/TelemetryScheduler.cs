@@ -225,7 +225,7 @@ public class TelemetryScheduler : BackgroundService
                     {
                         monitorState = 2;
                         // Se for elevado E estiver capturando dados válidos do jogo
-                        if (_serviceProvider.GetService(typeof(BrinoRio.Core.Providers.PresentMonProvider)) is BrinoRio.Core.Providers.PresentMonProvider presentMon && data.Fps > 0)
+                        if (_serviceProvider.GetService(typeof(BrinoRio.Core.Providers.PresentMonProvider)) is BrinoRio.Core.Providers.PresentMonProvider && data.Fps > 0)
                         {
                             monitorState = 3;
                         }
